@@ -1,0 +1,6 @@
+namespace Ecommerce.Live.Assistant.Business.Common.Messages
+{
+    internal class AppExiting
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ecommerce.Live.Assistant.Business.Common.Messages.TaobaoStreamCode
+{
+    internal class StreamCode : CommonStreamCode
+    {
+        public bool IsSuccess;
+        public string LiveUrl;
+        public string LiveCode;
+    }
+}

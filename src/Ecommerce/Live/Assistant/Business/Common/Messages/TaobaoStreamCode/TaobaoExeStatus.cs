@@ -1,0 +1,7 @@
+namespace Ecommerce.Live.Assistant.Business.Common.Messages.TaobaoStreamCode
+{
+    internal class TaobaoExeStatus
+    {
+        public ExeStatus exeStatus;
+    }
+}

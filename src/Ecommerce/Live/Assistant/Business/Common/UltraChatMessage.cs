@@ -1,0 +1,10 @@
+using Calabash.Platform.Model;
+
+namespace Ecommerce.Live.Assistant.Business.Common
+{
+    public class UltraChatMessage
+    {
+        public ChatMessage chatMsg;
+        public bool HasKeyWords;
+    }
+}

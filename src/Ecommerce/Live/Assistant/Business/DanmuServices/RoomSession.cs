@@ -1,0 +1,125 @@
+using Calabash.Common;
+using Calabash.Platform.Model;
+using Ecommerce.Live.Assistant.Business.Common;
+using System;
+using System.IO;
+using System.Text;
+
+namespace Ecommerce.Live.Assistant.Business.DanmuServices
+{
+    internal class RoomSession : IRoomSession
+    {
+        public int RoomIndex { get; set; }
+        public string PlatformId { get; set; }
+        public string RoomId { get; set; }
+
+        public string KeyWords { get; set; }
+        public string BlackWords { get; set; }
+        public string DingVoice { get; set; }
+        public bool RoomConnected { get; set; }
+
+        public bool DingValid { get; set; }
+        public bool DingAllFilter { get; set; } = true ;
+        public bool DingKeyFilter { get; set; }
+
+        private string recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", "default.txt");
+
+        public RoomSession(int roomIndex)
+        {
+            RoomIndex = roomIndex;
+            KeyWords = "";
+            BlackWords = "";
+            RoomConnected = false;
+            DingVoice = "";
+        }
+
+        public event IRoomSession.Handler<ProtocolPreparedEventArgs> OnOpen;
+
+        public event IRoomSession.Handler<JoinRoomMessage> OnJoinRoom;
+
+        public event IRoomSession.Handler<UltraChatMessage> OnChatMessage;
+
+        public void OpenProcess(ProtocolPreparedEventArgs test)
+        {
+            var fileName = $"{test.AnchorInfo.Name}.txt";
+            if (string.IsNullOrEmpty(test.AnchorInfo.Name))
+            {
+                recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", RoomIndex + ".txt");
+            }
+            else
+            {
+                recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", fileName);
+            }
+            OnOpen.Invoke(test);
+        }
+
+        public void JoinRoomProcess(JoinRoomMessage test)
+        {
+            OnJoinRoom.Invoke(test);
+        }
+
+        public void ChatMessageProcess(ChatMessage msg)
+        {
+            if (msg.Text.Contains(":"))
+            {
+                var splited = msg.Text.Split(":");
+                var nickName = splited[0];
+                var coreText = splited[1];
+                DanmuRecord($"{nickName}:{coreText} {DateTime.Now.ToString()}{Environment.NewLine}");
+            }
+            var msgSend = new UltraChatMessage()
+            {
+                chatMsg = msg
+            };
+            if (KeyWordProcess(msg.Text) && DingValid)
+            {
+                msgSend.HasKeyWords = true;
+            }
+            if (BlackWordProcess(msg.Text))
+            {
+                OnChatMessage.Invoke(msgSend);
+            }
+        }
+
+        private bool BlackWordProcess(string test)
+        {
+            if (!string.IsNullOrEmpty(BlackWords) && !string.IsNullOrWhiteSpace(BlackWords))
+            {
+                var words = BlackWords.Split("/");
+                foreach (var word in words)
+                {
+                    if (!string.IsNullOrEmpty(word) && test.Contains(word))
+                    {
+                        return false;
+                    }
+                }
+            }
+            return true;
+        }
+
+        private bool KeyWordProcess(string msg)
+        {
+            if (DingAllFilter)
+            {
+                return true;
+            }
+            if (!string.IsNullOrEmpty(KeyWords) && !string.IsNullOrWhiteSpace(KeyWords))
+            {
+                var words = KeyWords.Split("/");
+                foreach (var word in words)
+                {
+                    if (!string.IsNullOrEmpty(word) && msg.Contains(word))
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        private void DanmuRecord(string content)
+        {
+            File.AppendAllText(recordPath, content, Encoding.UTF8);
+        }
+    }
+}
