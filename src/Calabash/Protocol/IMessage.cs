@@ -1,0 +1,9 @@
+namespace Calabash.Protocol
+{
+    /// <summary>
+    /// A message of the daemon protocol.
+    /// </summary>
+    public interface IMessage
+    {
+    }
+}
