@@ -198,7 +198,7 @@ namespace Ecommerce.Live.Assistant.Business
         protected override CefResponseFilter GetResourceResponseFilter(CefBrowser browser, CefFrame frame, CefRequest request, CefResponse response)
         {
             memoryStream = new System.IO.MemoryStream();
-            return new LoginCefResponseFilter(memoryStream);
+            return new TaobaoReplayCefResponseFilter(memoryStream);
         }
 
 

@@ -135,7 +135,7 @@ namespace Ecommerce.Live.Assistant.UI
             Dispatcher.Invoke(() =>
             {
                 UIHelper
-                .CreateWindow(main_module, "main.xaml", "vm.mainwindow", (p, vm) => { ((vm as Ecommerce.Live.Assistant.UI.ViewModels.MainWindow).Url = url); }).Show();
+                .CreateWindow(main_module, "main.xaml", "vm.mainwindow", (p, vm) => { (vm as Ecommerce.Live.Assistant.UI.ViewModels.MainWindow).Url = url; }).Show();
             });
 
             updateService.Start();
@@ -204,7 +204,7 @@ namespace Ecommerce.Live.Assistant.UI
             Dispatcher.Invoke(() =>
             {
                 var win = UIHelper
-                .CreateWindow(main_module, "NotifyWindow.xaml", "vm.notifywindow", (p, vm) => { ((vm as Ecommerce.Live.Assistant.UI.ViewModels.NotifyWindow).Url = url); });
+                .CreateWindow(main_module, "NotifyWindow.xaml", "vm.notifywindow", (p, vm) => { (vm as Ecommerce.Live.Assistant.UI.ViewModels.NotifyWindow).Url = url; });
                 win.Topmost = true;
                 win.Show();
             });

@@ -1,7 +1,6 @@
 using Calabash.Common;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
-using Prism.Events;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 

@@ -4,7 +4,6 @@ using Ecommerce.Live.Assistant.Common;
 using Calabash;
 using Calabash.Common;
 using Calabash.Common.UI;
-using Calabash.Common.UI.Attributes;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;

@@ -1,7 +1,7 @@
 using Autofac;
 using Calabash;
+using Calabash.Common;
 using Calabash.Common.UI;
-using Calabash.Common.UI.Attributes;
 using Calabash.UI;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels

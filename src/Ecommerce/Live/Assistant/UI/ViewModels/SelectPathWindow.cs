@@ -1,7 +1,6 @@
 using Autofac;
 using Calabash;
 using Calabash.Common.UI;
-using Calabash.Common.UI.Attributes;
 using Calabash.UI;
 using Prism.Commands;
 using System;

@@ -2,7 +2,6 @@ using Autofac;
 using Calabash;
 using Calabash.Common;
 using Calabash.Common.UI;
-using Calabash.Common.UI.Attributes;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Common;

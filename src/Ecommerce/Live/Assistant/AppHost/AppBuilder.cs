@@ -1,0 +1,31 @@
+using Autofac;
+
+namespace Ecommerce.Live.Assistant.AppHost
+{
+    /// <summary>
+    /// The program's composition: every [Inject] type of the loaded assemblies in one container.
+    /// </summary>
+    static class AppBuilder
+    {
+        private static readonly object initializeLock = new object();
+        private static bool initialized;
+
+        /// <summary>
+        /// The assemblies are loaded and scanned once; each call builds a new container from them.
+        /// </summary>
+        internal static IContainer Build(params string[] dependyAssemblies)
+        {
+            lock (initializeLock)
+            {
+                if (!initialized)
+                {
+                    BuilderHelper.Initialize(dependyAssemblies);
+                    initialized = true;
+                }
+            }
+            var builder = new ContainerBuilder();
+            builder.Setup();
+            return builder.Build();
+        }
+    }
+}

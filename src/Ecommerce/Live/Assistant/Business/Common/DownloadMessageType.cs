@@ -1,0 +1,9 @@
+namespace Ecommerce.Live.Assistant.Business.Common
+{
+    enum DownloadMessageType
+    {
+        Progress,
+        Complete,
+        Error
+    }
+}

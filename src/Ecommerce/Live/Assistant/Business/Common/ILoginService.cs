@@ -1,0 +1,8 @@
+namespace Ecommerce.Live.Assistant.Business.Common
+{
+    interface ILoginService
+    {
+        IRequestHandler GetWebHandler();
+        ILoadHandler GetLoadHandler();
+    }
+}

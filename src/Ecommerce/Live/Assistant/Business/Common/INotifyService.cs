@@ -1,0 +1,7 @@
+namespace Ecommerce.Live.Assistant.Business.Common
+{
+    interface INotifyService
+    {
+        void Start();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ecommerce.Live.Assistant.Common
+{
+    /// <summary>
+    /// The pending update may be skipped.
+    /// </summary>
+    internal class IgnorableMsg
+    {
+    }
+}

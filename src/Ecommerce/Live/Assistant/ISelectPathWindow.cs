@@ -1,0 +1,6 @@
+namespace Ecommerce.Live.Assistant
+{
+    interface ISelectPathWindow
+    {
+    }
+}

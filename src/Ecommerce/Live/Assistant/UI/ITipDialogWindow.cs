@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace Ecommerce.Live.Assistant.UI
+{
+    interface ITipDialogWindow
+    {
+        string Text { get; set; }
+
+        Visibility NeedReopen { get; set; }
+    }
+}

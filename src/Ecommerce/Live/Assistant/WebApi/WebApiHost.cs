@@ -1,0 +1,28 @@
+using Ecommerce.Live.Assistant.AppHost;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using System.Collections.Generic;
+
+namespace Ecommerce.Live.Assistant.WebApi
+{
+    /// <summary>
+    /// Serves the program's web API on a loopback address; `webapi=http://127.0.0.1:port` on the
+    /// command line changes it.
+    /// </summary>
+    static class WebApiHost
+    {
+        internal const string DefaultUrl = "http://127.0.0.1:5000";
+
+        internal static WebApplication Start(string url = null)
+        {
+            url = url ?? AppHelper.CommandLineArgs.GetValueOrDefault("webapi", DefaultUrl);
+            var builder = WebApplication.CreateBuilder();
+            builder.Services.AddControllers().AddApplicationPart(typeof(TestController).Assembly);
+            var app = builder.Build();
+            app.MapControllers();
+            app.Urls.Add(url);
+            app.StartAsync().Wait();
+            return app;
+        }
+    }
+}
