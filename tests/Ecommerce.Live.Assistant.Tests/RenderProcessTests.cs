@@ -17,16 +17,6 @@ namespace Ecommerce.Live.Assistant.Tests
     [Collection("HttpClient.DefaultProxy")]
     public class RenderProcessTests
     {
-        private sealed class LoadHandler : CefLoadHandler
-        {
-            internal readonly TaskCompletionSource<int> Loaded = new TaskCompletionSource<int>();
-
-            protected override void OnLoadEnd(CefBrowser browser, CefFrame frame, int httpStatusCode)
-            {
-                Loaded.TrySetResult(httpStatusCode);
-            }
-        }
-
         [Fact]
         public async Task ScriptResultComesBackToTheClient()
         {
