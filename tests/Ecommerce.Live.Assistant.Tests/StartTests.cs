@@ -24,11 +24,13 @@ namespace Ecommerce.Live.Assistant.Tests
     public class StartTests
     {
         /// <summary>
-        /// Registered beside the program's components to see which of its methods the manager calls.
+        /// Registered beside the program's components to see which of its methods the manager calls;
+        /// when it fails, its start reports an error.
         /// </summary>
         private sealed class RecordingComponent : IComponent
         {
             internal int ShutDowns;
+            internal bool Fails;
 
             public string Name => "recording";
             public int StartupOrder => 3;
@@ -37,6 +39,10 @@ namespace Ecommerce.Live.Assistant.Tests
 
             public void Startup()
             {
+                if (Fails)
+                {
+                    OnStartupError?.Invoke(this, new Exception("broken"));
+                }
             }
 
             public void ShutDown()
@@ -45,21 +51,23 @@ namespace Ecommerce.Live.Assistant.Tests
             }
         }
 
-        [Fact]
-        public async Task AComponentErrorNamesTheComponentAndStopsTheStart()
+        /// <summary>
+        /// The program's components with the recording one, started; the first progress and the
+        /// messages are recorded, the start's outcome published on the bus.
+        /// </summary>
+        private static (IContainer Container, IComponentManger Manager, Task<ComponetInitializeError> Error, Task<bool> Completed, ConcurrentQueue<(int Total, int Completed)> Progress, ConcurrentQueue<string> Messages) Start(RecordingComponent recording)
         {
             AppBuilder.Build("Calabash", "draleno").Dispose();
             var builder = new ContainerBuilder();
             builder.Setup();
-            var recording = new RecordingComponent();
             builder.RegisterInstance(recording).As<IComponent>();
-            using var container = builder.Build();
+            var container = builder.Build();
 
             var bus = container.Resolve<IMessageBus>();
             var error = new TaskCompletionSource<ComponetInitializeError>();
-            var completed = false;
+            var completed = new TaskCompletionSource<bool>();
             bus.Subscre<ComponetInitializeError>(e => error.TrySetResult(e), 1);
-            bus.Subscre<ComponetInitializeCompleted>(e => completed = true, 1);
+            bus.Subscre<ComponetInitializeCompleted>(e => completed.TrySetResult(true), 1);
             var manager = container.Resolve<IComponentManger>();
             var progress = new ConcurrentQueue<(int Total, int Completed)>();
             var messages = new ConcurrentQueue<string>();
@@ -67,15 +75,38 @@ namespace Ecommerce.Live.Assistant.Tests
             manager.OnMessage += messages.Enqueue;
 
             manager.Initialize();
+            return (container, manager, error.Task, completed.Task, progress, messages);
+        }
 
-            // No daemon.exe beside the program: the daemon component cannot start.
-            Assert.Equal("星河弹幕协议组件", (await error.Task.WaitAsync(TimeSpan.FromSeconds(10))).ComponentName);
-            Assert.Equal((3, 0), progress.First());
-            Assert.Contains("正在启动弹幕协议服,请耐心等待...", messages);
+        [Fact]
+        public async Task TheComponentsStartCompleteAndShutDown()
+        {
+            var recording = new RecordingComponent();
+            var start = Start(recording);
+            using var container = start.Container;
+
+            // The browser, the daemon (daemon.exe beside the tests) and the recording component.
+            Assert.True(await start.Completed.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.False(start.Error.IsCompleted);
+            Assert.Equal((3, 0), start.Progress.First());
+            Assert.Contains("正在启动弹幕协议服,请耐心等待...", start.Messages);
+
+            start.Manager.ShutDown();
+            Assert.Equal(1, recording.ShutDowns);
+        }
+
+        [Fact]
+        public async Task AComponentErrorNamesTheComponentAndStopsTheStart()
+        {
+            var recording = new RecordingComponent { Fails = true };
+            var start = Start(recording);
+            using var container = start.Container;
+
+            Assert.Equal("recording", (await start.Error.WaitAsync(TimeSpan.FromSeconds(10))).ComponentName);
             await Task.Delay(500);
-            Assert.False(completed);
+            Assert.False(start.Completed.IsCompleted);
 
-            manager.ShutDown();
+            start.Manager.ShutDown();
             Assert.Equal(0, recording.ShutDowns);
         }
 

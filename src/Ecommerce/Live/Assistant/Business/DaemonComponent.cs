@@ -103,12 +103,13 @@ namespace Ecommerce.Live.Assistant.Business
         /// </summary>
         private void ShutDown()
         {
-            // Only when the daemon's mutex exists: signal its exit event, then wait up to 10 s for
+            // Only when the daemon's mutex exists: signal its exit event where named events exist
+            // (Windows; elsewhere the daemon ends with this process), then wait up to 10 s for
             // the mutex, which the daemon gives up on exit.
             if (Mutex.TryOpenExisting("calabash.daemon.service.eca.host", out Mutex
                                 mutex))
             {
-                if (EventWaitHandle.TryOpenExisting("calabash.daemon.service.eca.exit", out EventWaitHandle
+                if (OperatingSystem.IsWindows() && EventWaitHandle.TryOpenExisting("calabash.daemon.service.eca.exit", out EventWaitHandle
                     eventWaitHandle))
                 {
                     eventWaitHandle.Set();

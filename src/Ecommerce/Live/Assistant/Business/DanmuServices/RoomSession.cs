@@ -119,6 +119,7 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
 
         private void DanmuRecord(string content)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(recordPath));
             File.AppendAllText(recordPath, content, Encoding.UTF8);
         }
     }

@@ -27,15 +27,15 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
             }
         }
         /// <summary>
-        /// Takes no window and does nothing, so confirming leaves the dialog open.
+        /// Closes the dialog with a yes (DialogResult true), which the danmu manager acts on.
         /// </summary>
         public ICommand Confirm
         {
             get
             {
-                return new DelegateCommand(() =>
+                return new DelegateCommand<Window>(window =>
                 {
-                    return;
+                    window.DialogResult = true;
                 });
             }
         }
