@@ -20,7 +20,7 @@ namespace Ecommerce.Live.Assistant.Tests
     [Collection("HttpClient.DefaultProxy")]
     public class LoginTests
     {
-        private static void OpenLoginBrowser(IContainer container, string url)
+        internal static void OpenLoginBrowser(IContainer container, string url)
         {
             var loginService = container.Resolve<ILoginService>();
             var client = new ChromiumWebClient();
