@@ -5,6 +5,7 @@
 // call (MarkPaid, PayOrder) makes it a member.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;
@@ -34,7 +35,6 @@ namespace AssistantServer
         public string Id { get; init; }
         public string AccountId { get; init; }
         public string ProductId { get; init; }
-        public string AgentId { get; init; }
         public bool Paid { get; set; }
     }
 
@@ -187,19 +187,19 @@ namespace AssistantServer
         }
 
         /// <summary>
-        /// The store page takes the chosen goods and the agent, opens an order and goes on to its
+        /// The store page takes the chosen goods, opens an order and goes on to its
         /// payment page, which looks for the paid result; that result is refused until the order is paid.
         /// </summary>
         private void MapStore()
         {
-            app.MapGet("/api/store", (HttpContext context, string productId, string agentId) =>
+            app.MapGet("/api/store", (HttpContext context, string productId) =>
             {
                 var account = SignedIn(context);
                 if (account == null || productId == null || !products.ContainsKey(productId))
                 {
                     return Results.BadRequest(new { error = "no account or no such goods" });
                 }
-                var order = new Order { Id = Interlocked.Increment(ref lastOrderId).ToString(), AccountId = account.Id, ProductId = productId, AgentId = agentId };
+                var order = new Order { Id = Interlocked.Increment(ref lastOrderId).ToString(), AccountId = account.Id, ProductId = productId };
                 orders[order.Id] = order;
                 return Results.Redirect("http://" + Assistant + "/api/store/pay?orderId=" + order.Id);
             }).RequireHost(Assistant);
@@ -251,6 +251,14 @@ namespace AssistantServer
                 context.Response.Cookies.Append("kuaishou.live.web_st", Guid.NewGuid().ToString("N"), new CookieOptions { Domain = ".kuaishou.com", Path = "/" });
                 return Results.Content("<html><body>signed in</body></html>", "text/html");
             }).RequireHost("www.kuaishou.com");
+        }
+
+        /// <summary>
+        /// Ends when the host is told to stop (Ctrl+C or SIGTERM) and has stopped serving.
+        /// </summary>
+        public Task WaitForShutdownAsync()
+        {
+            return app.WaitForShutdownAsync();
         }
 
         public async ValueTask DisposeAsync()

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace AssistantServer
 {
@@ -7,15 +6,13 @@ namespace AssistantServer
     {
         /// <summary>
         /// Serves on the address given as the first argument (default http://127.0.0.1:5080) until
-        /// Ctrl+C.
+        /// Ctrl+C or SIGTERM.
         /// </summary>
         static void Main(string[] args)
         {
             var server = AssistantServer.Start(args.Length > 0 ? args[0] : "http://127.0.0.1:5080");
             Console.WriteLine("Serving on " + server.Address + "; use it as the HTTP proxy.");
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-            stop.Wait();
+            server.WaitForShutdownAsync().Wait();
             server.DisposeAsync().AsTask().Wait();
         }
     }

@@ -42,7 +42,6 @@ namespace Xilium.CefGlue
         public static void CreateBrowser(CefWindowInfo windowInfo, CefClient client, CefBrowserSettings settings, string url)
         {
             var browser = new CefBrowser(client);
-            CefRuntime.App?.GetBrowserProcessHandler()?.OnBeforeChildProcessLaunch(new CefCommandLine(new[] { "--type=renderer" }));
             client.GetLifeSpanHandler()?.OnAfterCreated(browser);
             if (!string.IsNullOrEmpty(url))
             {

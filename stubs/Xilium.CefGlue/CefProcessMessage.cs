@@ -111,10 +111,10 @@ namespace Xilium.CefGlue
                 exception = null;
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 returnValue = null;
-                exception = new CefV8Exception(e.Message);
+                exception = new CefV8Exception();
                 return false;
             }
         }
@@ -140,11 +140,5 @@ namespace Xilium.CefGlue
 
     public sealed class CefV8Exception
     {
-        internal CefV8Exception(string message)
-        {
-            Message = message;
-        }
-
-        public string Message { get; }
     }
 }

@@ -32,13 +32,6 @@ namespace Xilium.CefGlue
 
     public abstract class CefCookieAccessFilter
     {
-        /// <summary>
-        /// Asked for each cookie that a response sets; false keeps it out of the cookie store.
-        /// </summary>
-        protected internal virtual bool CanSaveCookie(CefBrowser browser, CefFrame frame, CefRequest request, CefResponse response, CefCookie cookie)
-        {
-            return true;
-        }
     }
 
     public enum CefResponseFilterStatus
@@ -106,7 +99,6 @@ namespace Xilium.CefGlue
             var request = new CefRequest(url);
             var disableDefaultHandling = false;
             var handler = browser.Client.GetRequestHandler()?.GetResourceRequestHandler(browser, frame, request, isNavigation, false, requestInitiator, ref disableDefaultHandling);
-            var cookieFilter = handler?.GetCookieAccessFilter(browser, frame, request);
             var cookieManager = CefRequestContext.GetGlobalContext().GetCookieManager(null);
 
             var uri = new Uri(url);
@@ -119,10 +111,6 @@ namespace Xilium.CefGlue
                 if (cookieHeader.Length > 0)
                 {
                     message.Headers.Add("Cookie", cookieHeader);
-                }
-                if (CefRuntime.Settings?.AcceptLanguageList != null)
-                {
-                    message.Headers.TryAddWithoutValidation("Accept-Language", CefRuntime.Settings.AcceptLanguageList);
                 }
                 http = await browser.Http.SendAsync(message);
                 body = await http.Content.ReadAsByteArrayAsync();
@@ -140,10 +128,7 @@ namespace Xilium.CefGlue
                 {
                     foreach (System.Net.Cookie cookie in CefCookieManager.Parse(uri, header))
                     {
-                        if (cookieFilter == null || cookieFilter.CanSaveCookie(browser, frame, request, response, new CefCookie(cookie)))
-                        {
-                            cookieManager.Add(cookie);
-                        }
+                        cookieManager.Add(cookie);
                     }
                 }
             }

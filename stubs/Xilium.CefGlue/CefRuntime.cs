@@ -24,8 +24,6 @@ namespace Xilium.CefGlue
     {
         internal static CefApp App { get; private set; }
 
-        internal static CefSettings Settings { get; private set; }
-
         /// <summary>
         /// The stand-in is managed code throughout, so there is no native library to load.
         /// </summary>
@@ -52,7 +50,6 @@ namespace Xilium.CefGlue
         public static void Initialize(CefMainArgs args, CefSettings settings, CefApp application, IntPtr windowsSandboxInfo)
         {
             application.OnBeforeCommandLineProcessing(string.Empty, new CefCommandLine(args.Args));
-            Settings = settings;
             App = application;
         }
     }

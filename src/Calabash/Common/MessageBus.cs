@@ -18,10 +18,6 @@ namespace Calabash.Common
 
         void IMessageBus.Subscre<T>(Action<T> handler, int order)
         {
-            if (handler == null)
-            {
-                return;
-            }
             emitter.AddHandler(typeof(T).FullName, args => handler((T)args[0]), order);
         }
 

@@ -13,13 +13,13 @@ namespace Calabash.UI
     /// </summary>
     public abstract class ManifestResourceApplicationModule : ManifestResourceDictionariesProvider, IUIElementFactory
     {
-        private const string ViewFolder = "view";
+        private const string viewFolder = "view";
 
         private readonly Assembly assembly;
         private readonly string moduleId;
 
         protected ManifestResourceApplicationModule(Assembly assembly, string moduleId, params string[] folders)
-            : base(new[] { assembly }, folders.Where(folder => !string.Equals(folder, ViewFolder, StringComparison.OrdinalIgnoreCase)).ToArray())
+            : base(new[] { assembly }, folders.Where(folder => !string.Equals(folder, viewFolder, StringComparison.OrdinalIgnoreCase)).ToArray())
         {
             this.assembly = assembly;
             this.moduleId = moduleId;
@@ -30,7 +30,7 @@ namespace Calabash.UI
         /// </summary>
         public FrameworkElement CreateUIElement(string view)
         {
-            var name = FindXaml(assembly, ViewFolder).FirstOrDefault(p => p.EndsWith("." + view, StringComparison.OrdinalIgnoreCase));
+            var name = FindXaml(assembly, viewFolder).FirstOrDefault(p => p.EndsWith("." + view, StringComparison.OrdinalIgnoreCase));
             if (name == null)
             {
                 throw new InvalidOperationException("Module " + moduleId + " has no view " + view);

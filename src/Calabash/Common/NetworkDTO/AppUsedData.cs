@@ -14,8 +14,6 @@ namespace Calabash.Common.NetworkDTO
 
     public enum DanmuType
     {
-        Taobao,
-        Douyin,
-        Kuaishou
+        Taobao
     }
 }

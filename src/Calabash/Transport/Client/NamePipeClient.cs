@@ -16,7 +16,7 @@ namespace Calabash.Transport.Client
         where TReq : IMessage
         where TResp : IMessage
     {
-        private const int ConnectTimeout = 5000;
+        private const int connectTimeout = 5000;
         private static readonly Encoding encoding = new UTF8Encoding(false);
 
         private readonly string pipeName;
@@ -70,7 +70,7 @@ namespace Calabash.Transport.Client
             var stream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             try
             {
-                stream.Connect(ConnectTimeout);
+                stream.Connect(connectTimeout);
             }
             catch
             {

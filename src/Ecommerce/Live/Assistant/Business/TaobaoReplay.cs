@@ -18,8 +18,8 @@ namespace Ecommerce.Live.Assistant.Business
     [Inject(LifetimeType.Singleton)]
     class TaobaoReplay : ITaobaoReplay, ILiveManager
     {
-        private static readonly Regex SizePattern = new Regex(@"size=\s*(\d+(?:\.\d+)?)\s*(?:k|Ki)B");
-        private static readonly Regex BitratePattern = new Regex(@"bitrate=\s*(\d+(?:\.\d+)?)kbits/s");
+        private static readonly Regex sizePattern = new Regex(@"size=\s*(\d+(?:\.\d+)?)\s*(?:k|Ki)B");
+        private static readonly Regex bitratePattern = new Regex(@"bitrate=\s*(\d+(?:\.\d+)?)kbits/s");
 
         private readonly ICalabashServiceProvider serviceProvider;
         private readonly IMessageBus messageBus;
@@ -80,10 +80,10 @@ namespace Ecommerce.Live.Assistant.Business
                 while ((line = ffmpeg.StandardError.ReadLine()) != null)
                 {
                     lastLine = line.Length > 0 ? line : lastLine;
-                    var size = SizePattern.Match(line);
+                    var size = sizePattern.Match(line);
                     if (size.Success)
                     {
-                        var bitrate = BitratePattern.Match(line);
+                        var bitrate = bitratePattern.Match(line);
                         double? speed = bitrate.Success ? double.Parse(bitrate.Groups[1].Value, CultureInfo.InvariantCulture) : null;
                         var progress = new ProgressInfo(true, speed, double.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture));
                         messageBus.Publish(new DownloadMessage(DownloadMessageType.Progress, progress), syncExecution: true);

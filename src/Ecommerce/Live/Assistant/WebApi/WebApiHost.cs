@@ -1,13 +1,10 @@
-using Ecommerce.Live.Assistant.AppHost;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using System.Collections.Generic;
 
 namespace Ecommerce.Live.Assistant.WebApi
 {
     /// <summary>
-    /// Serves the program's web API on a loopback address; `webapi=http://127.0.0.1:port` on the
-    /// command line changes it.
+    /// Serves the program's web API on a loopback address.
     /// </summary>
     static class WebApiHost
     {
@@ -15,7 +12,7 @@ namespace Ecommerce.Live.Assistant.WebApi
 
         internal static WebApplication Start(string url = null)
         {
-            url = url ?? AppHelper.CommandLineArgs.GetValueOrDefault("webapi", DefaultUrl);
+            url = url ?? DefaultUrl;
             var builder = WebApplication.CreateBuilder();
             builder.Services.AddControllers().AddApplicationPart(typeof(TestController).Assembly);
             var app = builder.Build();
