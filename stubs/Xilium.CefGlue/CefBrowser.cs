@@ -8,7 +8,8 @@ using Jint;
 namespace Xilium.CefGlue
 {
     /// <summary>
-    /// Nothing is drawn, so the window info and browser settings carry nothing.
+    /// Nothing is drawn, so the window info and browser settings carry nothing: a parent window
+    /// given to SetAsChild gets no child.
     /// </summary>
     public sealed class CefWindowInfo
     {
@@ -20,6 +21,26 @@ namespace Xilium.CefGlue
         {
             return new CefWindowInfo();
         }
+
+        public void SetAsChild(IntPtr parentHandle, CefRectangle rect)
+        {
+        }
+    }
+
+    public struct CefRectangle
+    {
+        public CefRectangle(int x, int y, int width, int height)
+        {
+            X = x;
+            Y = y;
+            Width = width;
+            Height = height;
+        }
+
+        public int X { get; }
+        public int Y { get; }
+        public int Width { get; }
+        public int Height { get; }
     }
 
     public sealed class CefBrowserSettings
@@ -56,6 +77,14 @@ namespace Xilium.CefGlue
         {
             browser.IsClosed = true;
             browser.Http.Dispose();
+        }
+
+        /// <summary>
+        /// The browser draws nothing, so it has no window of its own: the handle is zero.
+        /// </summary>
+        public IntPtr GetWindowHandle()
+        {
+            return IntPtr.Zero;
         }
 
         public void Dispose()

@@ -42,11 +42,14 @@ namespace Ecommerce.Live.Assistant.Tests
             File.WriteAllText(Path.Combine(folder, "push.txt"), pushAddress);
         }
 
+        /// <summary>
+        /// As the shipped config.ini does, the paths are relative to the program folder.
+        /// </summary>
         private void Configure(string section)
         {
             var storage = container.Resolve<IWorkDirectoryStorage>();
-            storage.SetValue(section, LiveToolComponent.ExePathKey, exePath);
-            storage.SetValue(section, LiveToolComponent.LogPathKey, Path.Combine(folder, "live.log"));
+            storage.SetValue(section, LiveToolComponent.ExePathKey, Path.GetRelativePath(AppContext.BaseDirectory, exePath));
+            storage.SetValue(section, LiveToolComponent.LogPathKey, Path.GetRelativePath(AppContext.BaseDirectory, Path.Combine(folder, "live.log")));
         }
 
         private BlockingCollection<T> Messages<T>()
@@ -111,17 +114,21 @@ namespace Ecommerce.Live.Assistant.Tests
         }
 
         [Fact]
-        public void DouyinToolOpensAndItsPushAddressIsTheStreamCode()
+        public void DouyinToolStartedElsewhereIsOpenedAnewAndItsPushAddressIsTheStreamCode()
         {
-            InstallTool("rtmp://push.example/third/dy-2");
+            InstallTool("rtmp://push.example/third/dy-old");
+            var elsewhere = Process.Start(exePath);
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(folder, "live.log")), 5000));
             Configure(DouyinLiveTool.Section);
             var status = Messages<Douyin.DouyinExeStatus>();
             var codes = Messages<Douyin.StreamCode>();
             container.Resolve<DouyinLiveTool>();
-            Next(status, s => s.exeStatus == ExeStatus.needOpen);
+            Assert.Equal(ExeStatus.needOpen, Next(status, s => true).exeStatus);
 
+            File.WriteAllText(Path.Combine(folder, "push.txt"), "rtmp://push.example/third/dy-2");
             container.Resolve<IMessageBus>().Publish(new Douyin.OpenOrDownLoad() { exeOperation = ExeOperation.Open });
             Next(status, s => s.exeStatus == ExeStatus.isOpened);
+            Assert.True(elsewhere.HasExited);
             var code = Next(codes, c => true);
             Assert.True(code.IsSuccess);
             Assert.Equal("rtmp://push.example/third", code.LiveUrl);

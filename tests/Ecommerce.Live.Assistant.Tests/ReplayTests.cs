@@ -35,7 +35,7 @@ namespace Ecommerce.Live.Assistant.Tests
         public ReplayTests()
         {
             var stream = Path.Combine(folder, "live.ts");
-            var ffmpeg = Process.Start("ffmpeg", new[] { "-nostdin", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=2:size=160x120:rate=10", "-c:v", "mpeg4", "-f", "mpegts", stream });
+            var ffmpeg = Process.Start("ffmpeg", new[] { "-nostdin", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=10:size=160x120:rate=10", "-c:v", "mpeg4", "-f", "mpegts", stream });
             ffmpeg.WaitForExit();
             var bytes = File.ReadAllBytes(stream);
 
@@ -56,12 +56,12 @@ namespace Ecommerce.Live.Assistant.Tests
             {
                 try
                 {
-                    foreach (var chunk in bytes.Chunk(1024))
+                    foreach (var chunk in bytes.Chunk(4096))
                     {
                         await context.Response.Body.WriteAsync(chunk, context.RequestAborted);
                         await context.Response.Body.FlushAsync(context.RequestAborted);
                         dripStarted.TrySetResult(true);
-                        await Task.Delay(200, context.RequestAborted);
+                        await Task.Delay(100, context.RequestAborted);
                     }
                 }
                 catch (OperationCanceledException)
@@ -136,11 +136,16 @@ namespace Ecommerce.Live.Assistant.Tests
             replay.SetSavedFileName("cancelled.mp4");
             replay.DownloadStart();
             await dripStarted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(messages.TryTake(out var first, TimeSpan.FromSeconds(20)));
+            Assert.Equal(DownloadMessageType.Progress, first.Type);
 
             replay.DownloadCancel();
+            while (messages.TryTake(out _))
+            {
+            }
             Assert.True(await dripAborted.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             await Task.Delay(300);
-            Assert.DoesNotContain(messages, m => m.Type != DownloadMessageType.Progress);
+            Assert.Empty(messages);
         }
 
         public void Dispose()

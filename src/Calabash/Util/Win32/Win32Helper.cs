@@ -5,7 +5,8 @@ using System.Text;
 namespace Calabash.Util.Win32
 {
     /// <summary>
-    /// The user32 and kernel32 calls of the custom title bar and the browser component.
+    /// The user32 and kernel32 calls of the custom title bar, the browser control and the browser
+    /// component.
     /// </summary>
     public static class Win32Helper
     {
@@ -25,6 +26,12 @@ namespace Calabash.Util.Win32
 
         [DllImport("user32.dll")]
         public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, SetWindowPosFlags uFlags);
+
+        [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode)]
+        public static extern IntPtr CreateWindowEx(int dwExStyle, string lpClassName, string lpWindowName, int dwStyle, int x, int y, int nWidth, int nHeight, IntPtr hWndParent, IntPtr hMenu, IntPtr hInstance, IntPtr lpParam);
+
+        [DllImport("user32.dll")]
+        public static extern bool DestroyWindow(IntPtr hWnd);
 
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);

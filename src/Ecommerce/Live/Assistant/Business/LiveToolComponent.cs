@@ -12,7 +12,8 @@ namespace Ecommerce.Live.Assistant.Business
 {
     /// <summary>
     /// Watches one streaming tool, a host program whose path, log and download page are kept in the
-    /// work-directory storage under the section the derived class names. Every tick publishes the
+    /// work-directory storage (the program folder's config.ini) under the section the derived class
+    /// names. Every tick publishes the
     /// tool's state and, while the tool this program started runs, the last push address that the
     /// tool has written to its log since it was started.
     /// </summary>
@@ -63,15 +64,15 @@ namespace Ecommerce.Live.Assistant.Business
                             OpenWithDefaultBrowser.Open(Value(DownloadUrlKey));
                             break;
                         case ExeOperation.ReOpen:
-                            foreach (var process in Running(Value(ExePathKey)))
+                            foreach (var process in Running(PathValue(ExePathKey)))
                             {
                                 process.Kill();
                                 process.WaitForExit(5000);
                             }
                             goto case ExeOperation.Open;
                         case ExeOperation.Open:
-                            var exePath = Value(ExePathKey);
-                            var logPath = Value(LogPathKey);
+                            var exePath = PathValue(ExePathKey);
+                            var logPath = PathValue(LogPathKey);
                             // What the log held before this start belongs to an earlier run.
                             logStart = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
                             started = Process.Start(new ProcessStartInfo(exePath) { WorkingDirectory = Path.GetDirectoryName(exePath) });
@@ -97,7 +98,7 @@ namespace Ecommerce.Live.Assistant.Business
             }
             try
             {
-                var status = Status(Value(ExePathKey));
+                var status = Status(PathValue(ExePathKey));
                 PublishStatus(status);
                 var address = status == ExeStatus.isOpened ? LastPushAddress() : null;
                 if (address != null)
@@ -135,7 +136,7 @@ namespace Ecommerce.Live.Assistant.Business
 
         private Match LastPushAddress()
         {
-            var logPath = Value(LogPathKey);
+            var logPath = PathValue(LogPathKey);
             if (!File.Exists(logPath))
             {
                 return null;
@@ -166,6 +167,19 @@ namespace Ecommerce.Live.Assistant.Business
                     return true;
                 }
             }).ToArray();
+        }
+
+        /// <summary>
+        /// A path in the settings, relative to the program folder unless it is absolute.
+        /// </summary>
+        internal static string ProgramFolderPath(string path)
+        {
+            return path == null ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
+        }
+
+        private string PathValue(string key)
+        {
+            return ProgramFolderPath(Value(key));
         }
 
         private string Value(string key)

@@ -56,7 +56,7 @@ namespace Ecommerce.Live.Assistant.Business
         }
 
         /// <summary>
-        /// A cancelled download ends without a message.
+        /// A cancelled download ends without a further message.
         /// </summary>
         private void Download(string url, string path, string name)
         {
@@ -81,7 +81,9 @@ namespace Ecommerce.Live.Assistant.Business
                 {
                     lastLine = line.Length > 0 ? line : lastLine;
                     var size = sizePattern.Match(line);
-                    if (size.Success)
+                    // ffmpeg ends its progress lines with \r, so the last one is read only when it
+                    // ends, which may be after a cancel.
+                    if (size.Success && downloading == ffmpeg)
                     {
                         var bitrate = bitratePattern.Match(line);
                         double? speed = bitrate.Success ? double.Parse(bitrate.Groups[1].Value, CultureInfo.InvariantCulture) : null;
@@ -109,8 +111,15 @@ namespace Ecommerce.Live.Assistant.Business
             Interlocked.Exchange(ref downloading, null)?.Kill();
         }
 
+        /// <summary>
+        /// Before any download there is no folder to open.
+        /// </summary>
         public void OpenSavedFilePath()
         {
+            if (savedFilePath == null)
+            {
+                return;
+            }
             Process.Start(new ProcessStartInfo(savedFilePath) { UseShellExecute = true });
         }
 

@@ -33,6 +33,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                 return new DelegateCommand(() =>
                 {
                     workDirectoryStorage.GetValue(TaobaoLiveTool.Section, LiveToolComponent.ExePathKey, out var exePath);
+                    exePath = LiveToolComponent.ProgramFolderPath(exePath);
                     if (!File.Exists(exePath))
                     {
                         messageBus.Publish(new TipDialog() { content = "请先在淘宝推流码页下载安装淘宝直播", needReopen = false }, false);
