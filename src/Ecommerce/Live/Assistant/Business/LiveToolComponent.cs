@@ -13,9 +13,8 @@ namespace Ecommerce.Live.Assistant.Business
     /// <summary>
     /// Watches one streaming tool, a host program whose path, log and download page are kept in the
     /// work-directory storage (the program folder's config.ini) under the section the derived class
-    /// names. Every tick publishes the
-    /// tool's state and, while the tool this program started runs, the last push address that the
-    /// tool has written to its log since it was started.
+    /// names. Every tick publishes the tool's state and, while the tool this program started runs,
+    /// the last push address that the tool has written to its log since it was started.
     /// </summary>
     abstract class LiveToolComponent : IDisposable
     {
