@@ -2,6 +2,7 @@ using Calabash.Common;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Ecommerce.Live.Assistant.Tests
@@ -43,6 +44,61 @@ namespace Ecommerce.Live.Assistant.Tests
             emitter.Emit("other");
 
             Assert.Equal(new[] { "last" }, calls);
+        }
+
+        private sealed class Recorder
+        {
+            internal int Calls;
+
+            internal void Record(object[] args) => Calls++;
+        }
+
+        [Fact]
+        public void EmitterKnowsAMethodGroupPassedAgainAsTheSameHandler()
+        {
+            var emitter = CreateEmitter();
+            var recorder = new Recorder();
+            emitter.AddHandler("e", recorder.Record, 1);
+            emitter.AddHandler("e", recorder.Record, 2);
+            emitter.Emit("e");
+            emitter.RemoveHandler("e", recorder.Record);
+            emitter.Emit("e");
+
+            Assert.Equal(1, recorder.Calls);
+        }
+
+        [Fact]
+        public void EmitterRunsEachHandlerOnceWhileAnotherThreadAddsAndRemovesHandlers()
+        {
+            var emitter = CreateEmitter();
+            var calls = 0;
+            emitter.AddHandler("e", args => calls++, 50);
+            for (var i = 0; i < 20; i++)
+            {
+                emitter.AddHandler("e", args => { }, i * 5);
+            }
+            using var stop = new CancellationTokenSource();
+            var changer = Task.Run(() =>
+            {
+                for (var i = 0; !stop.IsCancellationRequested; i++)
+                {
+                    Action<object[]> handler = args => { };
+                    emitter.AddHandler("e", handler, i % 100);
+                    emitter.RemoveHandler("e", handler);
+                }
+            });
+
+            var emits = 0;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (calls == emits && watch.ElapsedMilliseconds < 2000)
+            {
+                emitter.Emit("e");
+                emits++;
+            }
+            stop.Cancel();
+            changer.Wait();
+
+            Assert.Equal(emits, calls);
         }
 
         [Fact]

@@ -19,8 +19,8 @@ namespace Calabash.Common
             this.provider = provider;
         }
         /// <summary>
-        /// Adding the same delegate again replaces its earlier entry and order rather than
-        /// registering it twice.
+        /// Adding an equal delegate again (the same method on the same target) replaces its earlier
+        /// entry and order rather than registering it twice.
         /// </summary>
         void IEventEmitter.AddHandler(string eventName, Action<object[]> handler, int hanlderOrde)
         {
@@ -35,7 +35,7 @@ namespace Calabash.Common
             lock (handerMap)
             {
                 var handlers = handerMap.GetOrAdd(eventName, new List<HandlerItem>());
-                handlers.Where(p => p.HandlerAction == handler).ToList().ForEach(p =>
+                handlers.Where(p => handler.Equals(p.HandlerAction)).ToList().ForEach(p =>
                 {
                     handlers.Remove(p);
                 });
@@ -52,9 +52,14 @@ namespace Calabash.Common
             {
                 return;
             }
-            // A snapshot copy is taken, so handlers may add or remove handlers while running; an
-            // exception in one handler is swallowed and the rest still run.
-            handerMap.GetOrAdd(eventName, new List<HandlerItem>()).ToList().ForEach(p =>
+            // A snapshot copy is taken under the lock, so handlers may add or remove handlers while
+            // running; an exception in one handler is swallowed and the rest still run.
+            List<HandlerItem> snapshot;
+            lock (handerMap)
+            {
+                snapshot = handerMap.GetOrAdd(eventName, new List<HandlerItem>()).ToList();
+            }
+            snapshot.ForEach(p =>
             {
                 try
                 {
@@ -79,7 +84,7 @@ namespace Calabash.Common
             lock (handerMap)
             {
                 var handlers = handerMap.GetOrAdd(eventName, new List<HandlerItem>());
-                handlers.Where(p => p.HandlerAction == handler).ToList().ForEach(p =>
+                handlers.Where(p => handler.Equals(p.HandlerAction)).ToList().ForEach(p =>
                 {
                     handlers.Remove(p);
                 });

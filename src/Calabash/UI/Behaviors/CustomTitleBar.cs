@@ -53,17 +53,17 @@ namespace Calabash.UI.Behaviors
                 titlebar.rigth.Children.Remove(ov);
                 if (nv != null)
                 {
+                    ((Button)nv).Command = titlebar.SystemCommand;
+                    ((Button)nv).CommandParameter = e.Property == MaximizeButtonProperty ? CommandName.Maximize : CommandName.Restore;
                     var c = titlebar.rigth.Children.Count;
                     if (c == 0)
                     {
                         titlebar.rigth.Children.Add(nv);
                         return;
                     }
-                    var index = titlebar.rigth.Children.IndexOf(titlebar.MinimizeButton);
-                    // Clamping to the last index keeps Insert in range when the minimise button is
-                    // absent (IndexOf gives -1) or sits at the end; with it present the new button
-                    // goes just before it.
-                    index = index < c ? index : c - 1;
+                    // Just after the minimise button, as CreateTitleBar places it; first when it is
+                    // absent (IndexOf gives -1), so Insert stays in range.
+                    var index = titlebar.rigth.Children.IndexOf(titlebar.MinimizeButton) + 1;
                     titlebar.rigth.Children.Insert(index, nv);
                 }
             }
@@ -78,6 +78,8 @@ namespace Calabash.UI.Behaviors
                 titlebar.rigth.Children.Remove(ov);
                 if (nv != null)
                 {
+                    ((Button)nv).Command = titlebar.SystemCommand;
+                    ((Button)nv).CommandParameter = CommandName.Close;
                     titlebar.rigth.Children.Add(nv);
                 }
             }
@@ -92,6 +94,8 @@ namespace Calabash.UI.Behaviors
                 titlebar.rigth.Children.Remove(ov);
                 if (nv != null)
                 {
+                    ((Button)nv).Command = titlebar.SystemCommand;
+                    ((Button)nv).CommandParameter = CommandName.Hide;
                     titlebar.rigth.Children.Add(nv);
                 }
             }
@@ -108,6 +112,8 @@ namespace Calabash.UI.Behaviors
                 {
                     // Minimise always goes first in the right-hand panel; the maximise and restore
                     // handler uses its position to place itself.
+                    ((Button)nv).Command = titlebar.SystemCommand;
+                    ((Button)nv).CommandParameter = CommandName.Minimize;
                     titlebar.rigth.Children.Insert(0, nv);
                 }
             }
@@ -242,10 +248,10 @@ namespace Calabash.UI.Behaviors
             var helper = new WindowInteropHelper(window);
             var handle = helper.Handle;
             long flags = Win32Helper.GetWindowLong(handle, -16);
-            flags &= ~(CAPTION | BORDER | SIZEBOX | CLIPCHILDREN | CLIPSIBLINGS | SYSMENU);
+            flags &= ~(CAPTION | BORDER | SIZEBOX | CLIPCHILDREN | CLIPSIBLINGS | SYSMENU | MINIMIZEBOX | MAXIMIZEBOX);
             flags |= VISIBLE;
 
-            // The minimise and maximise style bits are kept only when matching buttons exist, so
+            // The minimise and maximise style bits are set only when matching buttons exist, so
             // the shell's minimise and maximise actions stay enabled for those buttons.
             if (MinimizeButton != null) flags |= MINIMIZEBOX;
             if (MaximizeButton != null && RestoreButton != null) flags |= MAXIMIZEBOX;

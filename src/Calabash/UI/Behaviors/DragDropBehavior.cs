@@ -27,10 +27,10 @@ namespace Calabash.UI.Behaviors
 
         public static object GetCommandParameter(DependencyObject obj)
         {
-            return (ICommand)obj.GetValue(CommandParameterProperty);
+            return obj.GetValue(CommandParameterProperty);
         }
 
-        public static void SetCommandParameter(DependencyObject obj, ICommand value)
+        public static void SetCommandParameter(DependencyObject obj, object value)
         {
             obj.SetValue(CommandParameterProperty, value);
         }
@@ -53,6 +53,8 @@ namespace Calabash.UI.Behaviors
                 uiElement.DataContextChanged -= dataContextChangedHandler;
             };
 
+            // Removed first, so a command assigned again still runs once a drop.
+            uiElement.PreviewDrop -= uiElement_PreviewDrop;
             uiElement.PreviewDrop += uiElement_PreviewDrop;
             uiElement.DataContextChanged += dataContextChangedHandler;
         }
@@ -66,7 +68,7 @@ namespace Calabash.UI.Behaviors
             {
                 // The whole DragEventArgs is passed as the command parameter; the CommandParameter
                 // property is not used here.
-                GetPreviewDrop(element).Execute(e);
+                GetPreviewDrop(element)?.Execute(e);
             }
         }
     }
