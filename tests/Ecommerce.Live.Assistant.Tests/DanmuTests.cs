@@ -44,11 +44,12 @@ namespace Ecommerce.Live.Assistant.Tests
             }
             Assert.True(daemon.ready);
 
-            // The platform: the room's file beside daemon.exe, its first line the anchor.
+            // The platform: the room's file beside daemon.exe, its first line the anchor, whose "/"
+            // becomes "_" in the record's name.
             var roomId = Guid.NewGuid().ToString("N");
             var roomFile = Path.Combine(AppContext.BaseDirectory, "room-" + roomId + ".txt");
-            var record = Path.Combine(Environment.CurrentDirectory, "danmuRecord", "anchor" + roomId + ".txt");
-            File.WriteAllText(roomFile, "anchor" + roomId + "\n");
+            var record = Path.Combine(Environment.CurrentDirectory, "danmuRecord", "shop_anchor" + roomId + ".txt");
+            File.WriteAllText(roomFile, "shop/anchor" + roomId + "\n");
 
             var rooms = container.Resolve<IRoomService>();
             var room = (RoomSession)rooms.CreateRoom();
@@ -61,7 +62,7 @@ namespace Ecommerce.Live.Assistant.Tests
             room.OnJoinRoom += e => joins.Writer.TryWrite(e);
             room.OnChatMessage += e => chats.Writer.TryWrite(e);
             rooms.Connect(room);
-            Assert.Equal("anchor" + roomId, (await opened.Task.WaitAsync(Timeout)).AnchorInfo.Name);
+            Assert.Equal("shop/anchor" + roomId, (await opened.Task.WaitAsync(Timeout)).AnchorInfo.Name);
 
             room.BlackWords = "广告/spam";
             room.KeyWords = "价格";

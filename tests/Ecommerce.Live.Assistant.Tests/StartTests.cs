@@ -25,12 +25,14 @@ namespace Ecommerce.Live.Assistant.Tests
     {
         /// <summary>
         /// Registered beside the program's components to see which of its methods the manager calls;
-        /// when it fails, its start reports an error.
+        /// when it fails, its start reports an error, or throws one; its shut-down may throw.
         /// </summary>
         private sealed class RecordingComponent : IComponent
         {
             internal int ShutDowns;
             internal bool Fails;
+            internal bool Throws;
+            internal bool ShutDownThrows;
 
             public string Name => "recording";
             public int StartupOrder => 3;
@@ -43,11 +45,19 @@ namespace Ecommerce.Live.Assistant.Tests
                 {
                     OnStartupError?.Invoke(this, new Exception("broken"));
                 }
+                if (Throws)
+                {
+                    throw new Exception("broken");
+                }
             }
 
             public void ShutDown()
             {
                 Interlocked.Increment(ref ShutDowns);
+                if (ShutDownThrows)
+                {
+                    throw new Exception("broken");
+                }
             }
         }
 
@@ -78,10 +88,12 @@ namespace Ecommerce.Live.Assistant.Tests
             return (container, manager, error.Task, completed.Task, progress, messages);
         }
 
-        [Fact]
-        public async Task TheComponentsStartCompleteAndShutDown()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task TheComponentsStartCompleteAndShutDown(bool shutDownThrows)
         {
-            var recording = new RecordingComponent();
+            var recording = new RecordingComponent { ShutDownThrows = shutDownThrows };
             var start = Start(recording);
             using var container = start.Container;
 
@@ -95,10 +107,12 @@ namespace Ecommerce.Live.Assistant.Tests
             Assert.Equal(1, recording.ShutDowns);
         }
 
-        [Fact]
-        public async Task AComponentErrorNamesTheComponentAndStopsTheStart()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task AComponentErrorNamesTheComponentAndStopsTheStart(bool throws)
         {
-            var recording = new RecordingComponent { Fails = true };
+            var recording = new RecordingComponent { Fails = !throws, Throws = throws };
             var start = Start(recording);
             using var container = start.Container;
 

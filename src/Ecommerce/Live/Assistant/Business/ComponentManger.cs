@@ -84,7 +84,14 @@ namespace Ecommerce.Live.Assistant.Business
           {
               p.OnStartupMessage += ReportStarupMessage;
               p.OnStartupError += OnComponentStartupError;
-              p.Startup();
+              try
+              {
+                  p.Startup();
+              }
+              catch (Exception e)
+              {
+                  OnComponentStartupError(p, e);
+              }
           }, cancellationToken)).ToList();
 
             var total = tasks.Count;
@@ -123,7 +130,14 @@ namespace Ecommerce.Live.Assistant.Business
           {
               var task = Task.Run(() =>
               {
-                  p.ShutDown();
+                  try
+                  {
+                      p.ShutDown();
+                  }
+                  catch (Exception e)
+                  {
+                      log.Error($"{p.Name}: {e.Message}");
+                  }
               });
 
               // Each component gets 1 s to stop; after that its shutdown is left running and not

@@ -59,7 +59,7 @@ namespace Ecommerce.Live.Assistant.Business
             psi.ArgumentList.Add("--enable-pipe=true");
 
             psi.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "daemon.exe");
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
             AutoResetEvent success = new AutoResetEvent(false);
             // Polls up to 100 × 300 ms = 30 s; Startup returns without waiting for this poll.
             Task.Run(() =>
@@ -113,18 +113,21 @@ namespace Ecommerce.Live.Assistant.Business
                     eventWaitHandle))
                 {
                     eventWaitHandle.Set();
+                    eventWaitHandle.Dispose();
                 }
                 try
                 {
                     mutex.WaitOne(10000);
                     mutex.ReleaseMutex();
-                    mutex.Dispose();
-                    mutex.Close();
-
                 }
                 catch
                 {
 
+                }
+                finally
+                {
+                    mutex.Dispose();
+                    mutex.Close();
                 }
             }
         }

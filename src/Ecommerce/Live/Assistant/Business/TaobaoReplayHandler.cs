@@ -127,11 +127,12 @@ namespace Ecommerce.Live.Assistant.Business
                     var data = memoryStream.ToArray();
                     var dataLenth = data.Length;
                     string jsonStr = System.Text.Encoding.UTF8.GetString(data);
-                    // Strips a JSONP wrapper, e.g. cb({"data":...}) becomes {"data":...}.
+                    // Strips a JSONP wrapper, e.g. cb({"data":...}) becomes {"data":...}: from the first
+                    // "({" to the last "})", so the same pairs inside values stay.
                     if (jsonStr.Contains("({") && jsonStr.Contains("})"))
                     {
                         var index = jsonStr.IndexOf("({");
-                        jsonStr = jsonStr.Substring(index).Replace("({", "{").Replace("})", "}");
+                        jsonStr = jsonStr.Substring(index + 1, jsonStr.LastIndexOf("})") - index);
                     }
 
                     var jObject = JObject.Parse(jsonStr);

@@ -182,6 +182,7 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                status = RoomStatus.Closed;
             }
         }
 

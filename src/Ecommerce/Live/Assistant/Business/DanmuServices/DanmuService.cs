@@ -69,18 +69,9 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
             if (map.ContainsKey(daemonSession))
             {
                 var room = map[daemonSession];
-                daemonSession.OnOpened -= (s, e) =>
-                {
-                    room.OpenProcess(e);
-                };
-                daemonSession.OnJoinRoomMessage -= (s, e) =>
-                {
-                    room.JoinRoomProcess(e.Data);
-                };
-                daemonSession.OnChatMessage -= (s, e) =>
-                {
-                    room.ChatMessageProcess(e.Data);
-                };
+                daemonSession.OnOpened = null;
+                daemonSession.OnJoinRoomMessage = null;
+                daemonSession.OnChatMessage = null;
             }
         }
     }

@@ -48,7 +48,9 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
             }
             else
             {
-                recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", fileName);
+                // Characters a file name cannot hold, path separators among them, become "_", so the
+                // record stays in danmuRecord.
+                recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", string.Join("_", fileName.Split(Path.GetInvalidFileNameChars())));
             }
             OnOpen.Invoke(test);
         }
@@ -62,7 +64,7 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
         {
             if (msg.Text.Contains(":"))
             {
-                var splited = msg.Text.Split(":");
+                var splited = msg.Text.Split(":", 2);
                 var nickName = splited[0];
                 var coreText = splited[1];
                 DanmuRecord($"{nickName}:{coreText} {DateTime.Now.ToString()}{Environment.NewLine}");

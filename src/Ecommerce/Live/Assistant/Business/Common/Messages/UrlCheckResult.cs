@@ -2,6 +2,6 @@ namespace Ecommerce.Live.Assistant.Business.Common.Messages
 {
     internal class UrlCheckResult
     {
-        public bool IsValidUrl { get; }
+        public bool IsValidUrl { get; set; }
     }
 }

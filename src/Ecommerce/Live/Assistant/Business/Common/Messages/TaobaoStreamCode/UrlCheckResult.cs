@@ -2,6 +2,6 @@ namespace Ecommerce.Live.Assistant.Business.Common.Messages.TaobaoStreamCode
 {
     internal class UrlCheckResult
     {
-        public string Url { get; }
+        public string Url { get; set; }
     }
 }
