@@ -20,9 +20,11 @@ namespace draleno.Business
     class BrowserComponent : IComponent
     {
         private string app_data_path;
+        private bool debug_model;
         public BrowserComponent(IAppConfigure appConfigure)
         {
             app_data_path = appConfigure.ApplicationDataPath;
+            debug_model = appConfigure.DebugModel;
         }
 
         string IComponent.Name => "Browser";
@@ -68,7 +70,8 @@ namespace draleno.Business
         private static string GetAppPath()
         {
             int MAX_PATH = 2048;
-            var pBuffer = Marshal.AllocHGlobal(MAX_PATH);
+            // MAX_PATH wide characters, two bytes each.
+            var pBuffer = Marshal.AllocHGlobal(MAX_PATH * 2);
             var iLength = Win32Helper.GetModuleFileNameW(System.IntPtr.Zero, pBuffer, MAX_PATH);
 
             var ret = string.Empty;
@@ -142,6 +145,7 @@ namespace draleno.Business
                             catch
                             {
                                 ReportError(new Exception("运行时加载失败"));
+                                return;
                             }
                         }
 
@@ -152,7 +156,11 @@ namespace draleno.Business
                         }
 
                         CefSettings settings = new CefSettings();
-                        settings.RemoteDebuggingPort = 12345;
+                        // The remote debugging endpoint is opened in debug mode only.
+                        if (debug_model)
+                        {
+                            settings.RemoteDebuggingPort = 12345;
+                        }
                         settings.BrowserSubprocessPath = GetBrowserSubprocessPath();
                         settings.CachePath = cache_path;
                         settings.MultiThreadedMessageLoop = true;
@@ -177,7 +185,7 @@ namespace draleno.Business
         {
             Func<string> get_libcef_url = () =>
             {
-                var get_resource_url = string.Format("http://cdn-tools.example/assistant/update/runtime/cef/3770/{0}.json", GetArch());
+                var get_resource_url = string.Format("https://cdn-tools.example/assistant/update/runtime/cef/3770/{0}.json", GetArch());
 
                 var get_success = false;
                 var try_count = 0;
@@ -191,7 +199,7 @@ namespace draleno.Business
                 {
                     using (var client = new HttpClient())
                     {
-                        var response = client.GetAsync(get_resource_url).Result;
+                        using var response = client.GetAsync(get_resource_url).Result;
                         if (response.StatusCode != HttpStatusCode.OK)
                         {
                             try_count++;
@@ -216,7 +224,8 @@ namespace draleno.Business
                         JToken token;
                         if (obj.TryGetValue("zip", out token))
                         {
-                            if (token.Value<JObject>().TryGetValue("url", out token))
+                            // The runtime is loaded into this process, so it is taken over https only.
+                            if (token.Value<JObject>().TryGetValue("url", out token) && new Uri(token.Value<string>()).Scheme == Uri.UriSchemeHttps)
                             {
                                 url = token.Value<string>();
                                 get_success = true;
@@ -251,7 +260,7 @@ namespace draleno.Business
                 {
                     using (var client = new HttpClient())
                     {
-                        var response = client.GetAsync(url).Result;
+                        using var response = client.GetAsync(url).Result;
 
                         if (response.StatusCode != HttpStatusCode.OK)
                         {
@@ -281,6 +290,7 @@ namespace draleno.Business
 
                         int byteSize = 0;
                         var totalBytes = 0;
+                        using (stream)
                         using (var fs = new FileStream(temp_file_path, FileMode.OpenOrCreate, FileAccess.Write))
                         {
                             while ((byteSize = stream.Read(str, 0, byteRead)) > 0)
