@@ -18,11 +18,13 @@ namespace Ecommerce.Live.Assistant.UI
             {
                 using (var client = new HttpClient())
                 {
-                    var rsp = client.GetAsync(uri).Result;
-                    var stream = rsp.Content.ReadAsStreamAsync().Result;
+                    using var rsp = client.GetAsync(uri).Result;
+                    using var stream = rsp.Content.ReadAsStreamAsync().Result;
                     MemoryStream ms = new MemoryStream();
-                    Image img = Image.FromStream(stream);
+                    using Image img = Image.FromStream(stream);
                     img.Save(ms, ImageFormat.Png);
+                    // Read back from the start of the saved image.
+                    ms.Position = 0;
                     return TypeDescriptor.GetConverter(typeof(System.Windows.Media.ImageSource)).ConvertFrom(ms) as ImageSource;
 
                 }

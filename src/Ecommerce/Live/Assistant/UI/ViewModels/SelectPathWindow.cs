@@ -29,8 +29,20 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
         string _path;
         string _fileName;
 
-        public ICommand Close { get; } = new RoutedCommand();
-        public ICommand Confirm { get; } = new RoutedCommand();
+        private static readonly RoutedCommand close = new RoutedCommand();
+        private static readonly RoutedCommand confirm = new RoutedCommand();
+        public ICommand Close => close;
+        public ICommand Confirm => confirm;
+
+        /// <summary>
+        /// The class bindings are registered once for every Window type; each window's own view
+        /// model, its DataContext, handles the command.
+        /// </summary>
+        static SelectPathWindow()
+        {
+            CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(close, (s, e) => ((SelectPathWindow)((Window)s).DataContext).CloseWindowHandler(s, e)));
+            CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(confirm, (s, e) => ((SelectPathWindow)((Window)s).DataContext).ConfirmHandler(s, e)));
+        }
 
         public SelectPathWindow(ITaobaoReplay taobaoReplay,IApplicationStorage applicationStorage)
         {
@@ -42,11 +54,6 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
             // The default name comes from the local time, e.g. 20240101123000.mp4, so separate
             // downloads rarely collide.
             FileName = DateTime.Now.ToString("yyyyMMddHHmmss")+".mp4";
-
-            // Class bindings are registered on every Window type each time this view model is
-            // built, so repeated constructions add further bindings.
-            CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(Close, CloseWindowHandler));
-            CommandManager.RegisterClassCommandBinding(typeof(Window), new CommandBinding(Confirm, ConfirmHandler));
         }
 
         public ICommand SetPath => new DelegateCommand(() =>
@@ -54,7 +61,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
 
         private void setPath()
         {
-            var fbd = new System.Windows.Forms.FolderBrowserDialog();
+            using var fbd = new System.Windows.Forms.FolderBrowserDialog();
             if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 if (!string.IsNullOrEmpty(fbd.SelectedPath))

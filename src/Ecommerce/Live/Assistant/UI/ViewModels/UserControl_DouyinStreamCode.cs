@@ -416,7 +416,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                         }
                         catch
                         {
-                            Console.WriteLine("Msg", "复制失败,请手动复制");
+                            messageBus.Publish(new Business.Common.Messages.TipDialog() { content = "复制失败,请手动复制", needReopen = false }, true);
                             return;
                         }
                     }
@@ -456,7 +456,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                         }
                         catch
                         {
-                            Console.WriteLine("Msg", "复制失败,请手动复制");
+                            messageBus.Publish(new Business.Common.Messages.TipDialog() { content = "复制失败,请手动复制", needReopen = false }, true);
                             return;
                         }
                     }
@@ -483,7 +483,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                     // application base directory; if the executable is missing, the command does
                     // nothing.
                     var filePath = AppDomain.CurrentDomain.BaseDirectory;
-                    Process process = new Process();
+                    using Process process = new Process();
                     process.StartInfo.WorkingDirectory = Path.Combine(filePath, "OBS-Studio\\bin\\64bit");
                     process.StartInfo.FileName = "obs64.exe";
                     // --portable makes the broadcaster keep its settings beside the executable
@@ -491,11 +491,19 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                     process.StartInfo.Arguments = "--portable";
                     process.StartInfo.UseShellExecute = true;
                     // The runas verb needs UseShellExecute and asks for elevation; if the user
-                    // declines, Start throws and no usage report is sent.
+                    // declines, Start throws Win32Exception, nothing is started and no usage report
+                    // is sent.
                     process.StartInfo.Verb = "runas";
                     if (File.Exists(Path.Combine(filePath, "OBS-Studio\\bin\\64bit", "obs64.exe")))
                     {
-                        process.Start();
+                        try
+                        {
+                            process.Start();
+                        }
+                        catch (System.ComponentModel.Win32Exception)
+                        {
+                            return;
+                        }
                         reportService.SendOpenObs();
                     }
                 });

@@ -155,7 +155,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                 {
                     if (!string.IsNullOrEmpty(tempStreamCode.LiveUrl))
                     {
-                        FinalVisible = Visibility.Visible;
+                        FinalVisible = tempStreamCode.IsSuccess ? Visibility.Visible : Visibility.Hidden;
                         LiveCode = tempStreamCode.LiveCode;
                         LiveUrl = tempStreamCode.LiveUrl;
                     }
@@ -404,7 +404,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                         {
                             // On a second failure the command returns without showing the success
                             // tip.
-                            System.Console.WriteLine("Msg", "复制失败,请手动复制");
+                            this.messageBus.Publish(new TipDialog() { content = "复制失败,请手动复制", needReopen = false }, true);
                             return;
                         }
                     }
@@ -443,7 +443,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                         }
                         catch
                         {
-                            System.Console.WriteLine("Msg", "复制失败,请手动复制");
+                            this.messageBus.Publish(new TipDialog() { content = "复制失败,请手动复制", needReopen = false }, true);
                             return;
                         }
                     }
@@ -472,17 +472,24 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                 return new DelegateCommand(() =>
                 {
                     var basePath = AppDomain.CurrentDomain.BaseDirectory;
-                    Process openObs = new Process();
+                    using Process openObs = new Process();
                     openObs.StartInfo.WorkingDirectory = Path.Combine(basePath, @"OBS-Studio\bin\64bit");
                     openObs.StartInfo.FileName = "obs64.exe";
                     openObs.StartInfo.Arguments = "--portable";
                     openObs.StartInfo.UseShellExecute = true;
                     openObs.StartInfo.Verb = "runas";
-                    // Nothing is started or reported when the executable is missing. If the user
-                    // refuses the elevation prompt, Start throws.
+                    // Nothing is started or reported when the executable is missing, or when the user
+                    // refuses the elevation prompt (Start throws Win32Exception).
                     if (File.Exists(Path.Combine(basePath, @"OBS-Studio\bin\64bit", "obs64.exe")))
                     {
-                        openObs.Start();
+                        try
+                        {
+                            openObs.Start();
+                        }
+                        catch (System.ComponentModel.Win32Exception)
+                        {
+                            return;
+                        }
                         this.reportService.SendOpenObs();
                     }
                 });

@@ -94,8 +94,8 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
         }
 
         /// <summary>
-        /// Only the last line of the file is kept, trimmed. An unreadable or empty file gives an
-        /// empty string.
+        /// The file's lines, trimmed, joined with "/", the separator of the black words. An
+        /// unreadable or empty file gives an empty string.
         /// </summary>
         private string fileToString(string filePath)
         {
@@ -107,7 +107,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
                 {
                     while ((line = sr.ReadLine()) != null)
                     {
-                        result = line;
+                        result = result == "" ? line.Trim() : result + "/" + line.Trim();
                     }
                 }
             }

@@ -204,11 +204,11 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
 
         private void OnJoinRoom(JoinRoomMessage t)
         {
-            // The time uses "hh", a 12-hour clock with no AM/PM, so 14:05:09 shows as 02:05:09.
+            // The time uses "HH", a 24-hour clock.
             var joinObj = new JoinRoomObj()
             {
                 UserName = t.FromUser.Name,
-                Time = DateTime.Now.ToString("hh:mm:ss"),
+                Time = DateTime.Now.ToString("HH:mm:ss"),
             };
             Application.Current?.Dispatcher.Invoke(() =>
             {
@@ -243,7 +243,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
             {
                 UserName = uname,
                 Content = content,
-                Time = DateTime.Now.ToString("hh:mm:ss"),
+                Time = DateTime.Now.ToString("HH:mm:ss"),
             };
             Application.Current?.Dispatcher.Invoke(() =>
             {
