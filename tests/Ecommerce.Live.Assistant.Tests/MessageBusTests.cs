@@ -68,7 +68,7 @@ namespace Ecommerce.Live.Assistant.Tests
         }
 
         [Fact]
-        public void EmitterRunsEachHandlerOnceWhileAnotherThreadAddsAndRemovesHandlers()
+        public async Task EmitterRunsEachHandlerOnceWhileAnotherThreadAddsAndRemovesHandlers()
         {
             var emitter = CreateEmitter();
             var calls = 0;
@@ -96,7 +96,7 @@ namespace Ecommerce.Live.Assistant.Tests
                 emits++;
             }
             stop.Cancel();
-            changer.Wait();
+            await changer;
 
             Assert.Equal(emits, calls);
         }
