@@ -7,7 +7,6 @@ using Ecommerce.Live.Assistant.Business.Common.Messages;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Xilium.CefGlue;
 using Xunit;

@@ -1,5 +1,3 @@
-using Calabash.Application;
-
 namespace Calabash.Common
 {
     [Inject(LifetimeType.Singleton)]

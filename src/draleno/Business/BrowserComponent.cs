@@ -1,6 +1,5 @@
 using Calabash.Common;
 using Calabash.Util.Win32;
-using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -3,7 +3,6 @@ using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Common.AuthorityModel.Message;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
 using System;
-using Xilium.CefGlue;
 
 namespace Ecommerce.Live.Assistant.Business
 {

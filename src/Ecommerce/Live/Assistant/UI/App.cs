@@ -4,7 +4,6 @@ using Calabash.Common.UI;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Common;
-using Ecommerce.Live.Assistant.UI.ViewModels;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -13,13 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-
-using Calabash.UI;
-
-using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
-using Ecommerce.Live.Assistant.Common;
-using Calabash.Common.UI;
 
 
 namespace Ecommerce.Live.Assistant.UI

@@ -1,6 +1,5 @@
 using Calabash.Common;
 using Ecommerce.Live.Assistant.Business.Common;
-using Ecommerce.Live.Assistant.Common;
 using System.Collections.Generic;
 
 namespace Ecommerce.Live.Assistant.Business.DanmuServices

@@ -1,6 +1,5 @@
 using Calabash.Common;
 using Ecommerce.Live.Assistant.Business.Common;
-using Ecommerce.Live.Assistant.Business.Common.Messages;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 

@@ -1,4 +1,3 @@
-using Calabash.Common;
 using Calabash.Platform.Model;
 using Ecommerce.Live.Assistant.Business.Common;
 using System;

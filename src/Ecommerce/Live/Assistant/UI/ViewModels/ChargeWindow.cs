@@ -3,7 +3,6 @@ using Calabash.Common.UI;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
-using Ecommerce.Live.Assistant.Common;
 using Prism.Commands;
 using System.Windows;
 using System.Windows.Input;

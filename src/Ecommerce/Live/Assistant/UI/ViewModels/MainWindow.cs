@@ -1,19 +1,12 @@
-using Autofac;
-using Autofac.Features.AttributeFilters;
 using Ecommerce.Live.Assistant.Common;
-using Calabash;
 using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
-
-using Ecommerce.Live.Assistant.Business;
-using Newtonsoft.Json;
 using Prism.Commands;
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,5 +1,3 @@
-using Autofac;
-using Calabash;
 using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;

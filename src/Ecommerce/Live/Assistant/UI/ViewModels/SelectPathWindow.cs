@@ -1,18 +1,11 @@
-using Autofac;
-using Calabash;
 using Calabash.Common.UI;
 using Calabash.UI;
 using Prism.Commands;
 using System;
 using System.Windows;
 using System.Windows.Input;
-using Ecommerce.Live.Assistant.Business;
-using System.Windows.Controls;
 using Calabash.Common;
-using Ecommerce.Live.Assistant.Business.Common.Messages;
-using Ecommerce.Live.Assistant.Common;
 using Ecommerce.Live.Assistant.Business.Common;
-using Autofac.Core.Resolving.Pipeline;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels
 {

@@ -1,8 +1,5 @@
-using Ecommerce.Live.Assistant.Business.Common;
-using Calabash;
 using Calabash.UI;
 using Prism.Commands;
-using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;

@@ -1,5 +1,3 @@
-using Autofac;
-using Calabash;
 using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;
@@ -8,7 +6,6 @@ using Ecommerce.Live.Assistant.Common;
 using Prism.Commands;
 using System;
 using System.Windows;
-using System.Windows.Threading;
 using System.Windows.Input;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels

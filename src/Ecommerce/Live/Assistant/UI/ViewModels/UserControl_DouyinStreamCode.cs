@@ -1,10 +1,8 @@
 using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;
-using Ecommerce.Live.Assistant.Business;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages.DouyinStreamCode;
-using Ecommerce.Live.Assistant.Common;
 using Ecommerce.Live.Assistant.Common.AuthorityModel;
 using Ecommerce.Live.Assistant.Common.AuthorityModel.Message;
 using Prism.Commands;
@@ -14,7 +12,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using Xilium.CefGlue;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels
 {

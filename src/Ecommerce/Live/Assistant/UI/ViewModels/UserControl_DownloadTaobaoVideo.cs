@@ -3,14 +3,11 @@ using Calabash.Common.UI;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
-using Ecommerce.Live.Assistant.Common;
 using Ecommerce.Live.Assistant.Common.AuthorityModel;
 using Ecommerce.Live.Assistant.Common.AuthorityModel.Message;
 using Prism.Commands;
-using System;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Threading;
 using Xilium.CefGlue;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels

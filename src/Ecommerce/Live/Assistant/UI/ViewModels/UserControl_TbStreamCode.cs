@@ -1,11 +1,9 @@
 using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;
-using Ecommerce.Live.Assistant.Business;
 using Ecommerce.Live.Assistant.Business.Common;
 using Ecommerce.Live.Assistant.Business.Common.Messages;
 using Ecommerce.Live.Assistant.Business.Common.Messages.TaobaoStreamCode;
-using Ecommerce.Live.Assistant.Common;
 using Ecommerce.Live.Assistant.Common.AuthorityModel;
 using Ecommerce.Live.Assistant.Common.AuthorityModel.Message;
 using Prism.Commands;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Ecommerce.Live.Assistant.Business.Common.Messages
 {
     internal class DownloadMessage

@@ -2,13 +2,11 @@ using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;
 using Ecommerce.Live.Assistant.Business.Common;
-using Microsoft.Win32;
 using Prism.Commands;
 using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Controls;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
 {

@@ -11,7 +11,6 @@ using System.Reflection;
 using System.Resources;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Threading;
 using System.Linq;
 using System.Diagnostics;
 using Prism.Commands;

@@ -1,15 +1,11 @@
 using Calabash.Common;
 using Calabash.Common.UI;
 using Calabash.UI;
-using System;
 using System.Windows.Input;
 using System.Windows;
 using Prism.Commands;
 using Ecommerce.Live.Assistant.Business.Common;
-using Ecommerce.Live.Assistant.Common;
-using Microsoft.Win32;
 using System.IO;
-using Ecommerce.Live.Assistant.Common.AuthorityModel;
 
 namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
 {
