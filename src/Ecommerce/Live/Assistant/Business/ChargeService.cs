@@ -13,15 +13,15 @@ namespace Ecommerce.Live.Assistant.Business
     class ChargeService : IChargeService
     {
         private readonly ILogger log;
-        private readonly IMessageBus eventEmitter;
+        private readonly IMessageBus messageBus;
         private readonly ICalabashServiceProvider serviceProvider;
 
         private ChargeRequestHandler handler;
         private ChargeLoadHandler loadHandler;
-        public ChargeService(ICalabashServiceProvider serviceProvider, ILoggerProvider loggerProvider, IMessageBus eventEmitter, ChargeRequestHandler handler, ChargeLoadHandler loadHandler)
+        public ChargeService(ICalabashServiceProvider serviceProvider, ILoggerProvider loggerProvider, IMessageBus messageBus, ChargeRequestHandler handler, ChargeLoadHandler loadHandler)
         {
             this.log = loggerProvider.GetLogger(this.GetType().Name);
-            this.eventEmitter = eventEmitter;
+            this.messageBus = messageBus;
             this.serviceProvider = serviceProvider;
             this.handler = handler;
             this.loadHandler = loadHandler;
@@ -34,7 +34,7 @@ namespace Ecommerce.Live.Assistant.Business
         {
             try
             {
-                eventEmitter.Publish(new ChargeGoodsSelected(url));
+                messageBus.Publish(new ChargeGoodsSelected(url));
             }
             catch (Exception e)
             {
@@ -48,7 +48,7 @@ namespace Ecommerce.Live.Assistant.Business
         {
             try
             {
-                eventEmitter.Publish(new RefreshAuthority());
+                messageBus.Publish(new RefreshAuthority());
             }
             catch (Exception e)
             {

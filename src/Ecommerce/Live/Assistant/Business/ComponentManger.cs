@@ -12,13 +12,13 @@ namespace Ecommerce.Live.Assistant.Business
     class ComponentManger : IComponentManger
     {
         private readonly ILogger log;
-        private readonly IMessageBus eventEmitter;
+        private readonly IMessageBus messageBus;
         private readonly ICalabashServiceProvider serviceProvider;
 
-        public ComponentManger(ICalabashServiceProvider serviceProvider, ILoggerProvider loggerProvider, IMessageBus eventEmitter)
+        public ComponentManger(ICalabashServiceProvider serviceProvider, ILoggerProvider loggerProvider, IMessageBus messageBus)
         {
             this.log = loggerProvider.GetLogger(this.GetType().Name);
-            this.eventEmitter = eventEmitter;
+            this.messageBus = messageBus;
             this.serviceProvider = serviceProvider;
         }
         private event IComponentManger.ProgressChangeHandler OnProgress;
@@ -69,7 +69,7 @@ namespace Ecommerce.Live.Assistant.Business
             // Cancelling only affects tasks not yet running; components already started keep
             // running.
             cancellationTokenSource.Cancel();
-            this.eventEmitter.Publish(new ComponetInitializeError(componet.Name, error));
+            this.messageBus.Publish(new ComponetInitializeError(componet.Name, error));
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Ecommerce.Live.Assistant.Business
             {
                 Task.WaitAll(tasks.ToArray());
                 if (!componentStartupError)
-                    this.eventEmitter.Publish(new ComponetInitializeCompleted());
+                    this.messageBus.Publish(new ComponetInitializeCompleted());
 
             });
         }

@@ -22,7 +22,7 @@ namespace Ecommerce.Live.Assistant.Business
     class LoginResourceRequestHandler : CefResourceRequestHandler
     {
         private readonly ILogger logger;
-        private readonly IMessageBus eventEmitter;
+        private readonly IMessageBus messageBus;
 
         private readonly INetworkService networkService;
         private System.IO.MemoryStream memoryStream;
@@ -30,10 +30,10 @@ namespace Ecommerce.Live.Assistant.Business
         private UserInfo userInfo;
 
         private List<System.Net.Cookie> cookies = new List<System.Net.Cookie>();
-        public LoginResourceRequestHandler(IMessageBus eventEmitter, ILoggerProvider loggerProvider, INetworkService networkService)
+        public LoginResourceRequestHandler(IMessageBus messageBus, ILoggerProvider loggerProvider, INetworkService networkService)
         {
             logger = loggerProvider.GetLogger("LoginResourceRequestHandler");
-            this.eventEmitter = eventEmitter;
+            this.messageBus = messageBus;
             this.networkService = networkService;
         }
         protected override CefCookieAccessFilter GetCookieAccessFilter(CefBrowser browser, CefFrame frame, CefRequest request)
@@ -52,7 +52,7 @@ namespace Ecommerce.Live.Assistant.Business
             if (uri.Contains("login-helper.example/api/ExternalLoginCallback"))
             {
                 // Published synchronously so subscribers finish before the cookies are read.
-                this.eventEmitter.Publish(new UserLoginSuccessBeforeSetCookies(), syncExecution: true);
+                this.messageBus.Publish(new UserLoginSuccessBeforeSetCookies(), syncExecution: true);
                 // Null when no response filter was created for any request on this handler.
                 if (memoryStream != null)
                 {
@@ -148,7 +148,7 @@ namespace Ecommerce.Live.Assistant.Business
                 var url = "http://" + (x.Domain.StartsWith('.') ? "www" + x.Domain : x.Domain);
                 coookieManager.DeleteCookies(url, x.Name, null);
             });
-            this.eventEmitter.Publish(new UserLoginSuccess(userInfo), syncExecution: true);
+            this.messageBus.Publish(new UserLoginSuccess(userInfo), syncExecution: true);
         }
 
 

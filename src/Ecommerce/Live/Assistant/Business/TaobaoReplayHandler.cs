@@ -101,14 +101,14 @@ namespace Ecommerce.Live.Assistant.Business
     [Inject(LifetimeType.InstancePerDependency)]
     class TaobaoReplayResourceRequestHandler : CefResourceRequestHandler
     {
-        private readonly IMessageBus eventEmitter;
+        private readonly IMessageBus messageBus;
         private readonly ILogger logger;
 
         private System.IO.MemoryStream memoryStream;
 
-        public TaobaoReplayResourceRequestHandler(IMessageBus eventEmitter, ILoggerProvider loggerProvider)
+        public TaobaoReplayResourceRequestHandler(IMessageBus messageBus, ILoggerProvider loggerProvider)
         {
-            this.eventEmitter = eventEmitter;
+            this.messageBus = messageBus;
             logger = loggerProvider.GetLogger("TaobaoReplayResourceRequestHandler");
         }
         protected override CefCookieAccessFilter GetCookieAccessFilter(CefBrowser browser, CefFrame frame, CefRequest request)
@@ -143,7 +143,7 @@ namespace Ecommerce.Live.Assistant.Business
                         // nothing.
                         var url = dataToken["replayUrl"].ToString();
                         if (string.IsNullOrEmpty(url)) return;                        
-                        this.eventEmitter.Publish(new ReplayUrl(url), syncExecution: false);
+                        this.messageBus.Publish(new ReplayUrl(url), syncExecution: false);
 
                     }
                 }
