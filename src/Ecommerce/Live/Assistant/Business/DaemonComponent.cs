@@ -60,11 +60,9 @@ namespace Ecommerce.Live.Assistant.Business
 
             psi.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "daemon.exe");
             Process.Start(psi)?.Dispose();
-            AutoResetEvent success = new AutoResetEvent(false);
             // Polls up to 100 × 300 ms = 30 s; Startup returns without waiting for this poll.
             Task.Run(() =>
             {
-                var bark = true;
                 for (int i = 0; i < 100; i++)
                 {
                     Thread.Sleep(300);
@@ -74,12 +72,7 @@ namespace Ecommerce.Live.Assistant.Business
                         _ready = true;
                         break;
                     }
-                    else if (bark)
-                    {
-                        bark = false;
-                    }
                 }
-                success.Set();
 
             });
 

@@ -59,7 +59,6 @@ namespace Ecommerce.Live.Assistant.Business
                     try
                     {
                         var data = memoryStream.ToArray();
-                        var dataLenth = data.Length;
                         string jsonStr = Encoding.UTF8.GetString(data);
                         JObject jObject = JObject.Parse(jsonStr);
                         // A missing or false isSuccess skips everything; a missing data object
@@ -112,8 +111,8 @@ namespace Ecommerce.Live.Assistant.Business
                 {
                     return;
                 }
-                var coookieManager = requestContext.GetCookieManager(null);
-                coookieManager.VisitAllCookies(visitor);
+                var cookieManager = requestContext.GetCookieManager(null);
+                cookieManager.VisitAllCookies(visitor);
             });
         }
         void WriteCookie()
@@ -128,8 +127,8 @@ namespace Ecommerce.Live.Assistant.Business
             {
                 return;
             }
-            var coookieManager = requestContext.GetCookieManager(null);
-            coookieManager.VisitAllCookies(visitor);
+            var cookieManager = requestContext.GetCookieManager(null);
+            cookieManager.VisitAllCookies(visitor);
         }
 
 
@@ -140,13 +139,13 @@ namespace Ecommerce.Live.Assistant.Business
         private void Visitor_OnComplete(List<System.Net.Cookie> obj)
         {
             networkService.SetCookies(CreateCookieContainer(obj));
-            var oo = obj.ToList().Where(x => x.Domain.Contains("kuaishou.com")).ToList();
+            var kuaishouCookies = obj.ToList().Where(x => x.Domain.Contains("kuaishou.com")).ToList();
             var requestContext = CefRequestContext.GetGlobalContext();
-            var coookieManager = requestContext.GetCookieManager(null);
-            oo.ForEach(x =>
+            var cookieManager = requestContext.GetCookieManager(null);
+            kuaishouCookies.ForEach(x =>
             {
                 var url = "http://" + (x.Domain.StartsWith('.') ? "www" + x.Domain : x.Domain);
-                coookieManager.DeleteCookies(url, x.Name, null);
+                cookieManager.DeleteCookies(url, x.Name, null);
             });
             this.messageBus.Publish(new UserLoginSuccess(userInfo), syncExecution: true);
         }
@@ -162,10 +161,6 @@ namespace Ecommerce.Live.Assistant.Business
             string value = cefCookie.Value;
             string host = cefCookie.Domain;
             string path = cefCookie.Path;
-            bool secure = cefCookie.Secure;
-            bool httpOnly = cefCookie.HttpOnly;
-            DateTime? creation = cefCookie.Creation;
-            DateTime? lastAccess = cefCookie.LastAccess;
             DateTime? expires = cefCookie.Expires;
             var nativeCookie = new System.Net.Cookie(name, value, path, host);
             if (expires.HasValue) nativeCookie.Expires = expires.Value;
@@ -184,7 +179,7 @@ namespace Ecommerce.Live.Assistant.Business
                 {
                     cookieContainer.Add(nativeCookie);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -260,10 +255,6 @@ namespace Ecommerce.Live.Assistant.Business
             string value = cefCookie.Value;
             string host = cefCookie.Domain;
             string path = cefCookie.Path;
-            bool secure = cefCookie.Secure;
-            bool httpOnly = cefCookie.HttpOnly;
-            DateTime? creation = cefCookie.Creation;
-            DateTime? lastAccess = cefCookie.LastAccess;
             DateTime? expires = cefCookie.Expires;
             var nativeCookie = new System.Net.Cookie(name, value, path, host);
             if (expires.HasValue) nativeCookie.Expires = expires.Value;

@@ -125,7 +125,6 @@ namespace Ecommerce.Live.Assistant.Business
                 try
                 {
                     var data = memoryStream.ToArray();
-                    var dataLenth = data.Length;
                     string jsonStr = System.Text.Encoding.UTF8.GetString(data);
                     // Strips a JSONP wrapper, e.g. cb({"data":...}) becomes {"data":...}: from the first
                     // "({" to the last "})", so the same pairs inside values stay.

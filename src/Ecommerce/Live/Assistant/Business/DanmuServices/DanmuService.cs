@@ -67,7 +67,6 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
         {
             if (map.ContainsKey(daemonSession))
             {
-                var room = map[daemonSession];
                 daemonSession.OnOpened = null;
                 daemonSession.OnJoinRoomMessage = null;
                 daemonSession.OnChatMessage = null;

@@ -38,10 +38,10 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
 
         public event IRoomSession.Handler<UltraChatMessage> OnChatMessage;
 
-        public void OpenProcess(ProtocolPreparedEventArgs test)
+        public void OpenProcess(ProtocolPreparedEventArgs e)
         {
-            var fileName = $"{test.AnchorInfo.Name}.txt";
-            if (string.IsNullOrEmpty(test.AnchorInfo.Name))
+            var fileName = $"{e.AnchorInfo.Name}.txt";
+            if (string.IsNullOrEmpty(e.AnchorInfo.Name))
             {
                 recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", RoomIndex + ".txt");
             }
@@ -51,12 +51,12 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
                 // record stays in danmuRecord.
                 recordPath = Path.Combine(Environment.CurrentDirectory, "danmuRecord", string.Join("_", fileName.Split(Path.GetInvalidFileNameChars())));
             }
-            OnOpen.Invoke(test);
+            OnOpen.Invoke(e);
         }
 
-        public void JoinRoomProcess(JoinRoomMessage test)
+        public void JoinRoomProcess(JoinRoomMessage e)
         {
-            OnJoinRoom.Invoke(test);
+            OnJoinRoom.Invoke(e);
         }
 
         public void ChatMessageProcess(ChatMessage msg)
@@ -82,14 +82,14 @@ namespace Ecommerce.Live.Assistant.Business.DanmuServices
             }
         }
 
-        private bool BlackWordProcess(string test)
+        private bool BlackWordProcess(string text)
         {
             if (!string.IsNullOrEmpty(BlackWords) && !string.IsNullOrWhiteSpace(BlackWords))
             {
                 var words = BlackWords.Split("/");
                 foreach (var word in words)
                 {
-                    if (!string.IsNullOrEmpty(word) && test.Contains(word))
+                    if (!string.IsNullOrEmpty(word) && text.Contains(word))
                     {
                         return false;
                     }
