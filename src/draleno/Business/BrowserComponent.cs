@@ -128,7 +128,7 @@ namespace draleno.Business
                         {
                             CefRuntime.Load(libcef_target_path);
                         }
-                        catch (Exception exception)
+                        catch (Exception)
                         {
                             libcef_load_failed = true;
                         }
@@ -253,8 +253,8 @@ namespace draleno.Business
                 var fail_msg = string.Empty;
 
                 //try downloade
-                var byteRead = 81920;
-                var str = new byte[byteRead];
+                var bufferSize = 81920;
+                var buffer = new byte[bufferSize];
                 while (!try_success && try_count <= 3)
                 {
                     using (var client = new HttpClient())
@@ -287,17 +287,13 @@ namespace draleno.Business
                             continue;
                         }
 
-                        int byteSize = 0;
-                        var totalBytes = 0;
+                        int bytesRead = 0;
                         using (stream)
                         using (var fs = new FileStream(temp_file_path, FileMode.OpenOrCreate, FileAccess.Write))
                         {
-                            while ((byteSize = stream.Read(str, 0, byteRead)) > 0)
+                            while ((bytesRead = stream.Read(buffer, 0, bufferSize)) > 0)
                             {
-
-                                totalBytes += byteSize;
-
-                                fs.Write(str, 0, byteSize);
+                                fs.Write(buffer, 0, bytesRead);
                             }
 
                             fs.Flush();

@@ -39,7 +39,7 @@ namespace Calabash.UI.Behaviors
                     MaximizeButton.Visibility = sizeType == SIZE_MAXIMIZED ? Visibility.Collapsed : Visibility.Visible;
                 }
             }
-            return Win32Helper.CallWindowProc(oldProcess, hWnd, msg, wParam, lParam);
+            return Win32Helper.CallWindowProc(oldWndProc, hWnd, msg, wParam, lParam);
         }
     }
 }

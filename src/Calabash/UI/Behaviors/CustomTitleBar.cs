@@ -14,8 +14,8 @@ namespace Calabash.UI.Behaviors
         public static readonly DependencyProperty TitleProperty = DependencyProperty.RegisterAttached("Title", typeof(StackPanel), typeof(CustomTitleBar), new(null, TitlePropertyChanged));
         public static readonly DependencyProperty ControllerProperty = DependencyProperty.RegisterAttached("Controller", typeof(StackPanel), typeof(CustomTitleBar), new(null, ControllerPropertyChanged));
         public static readonly DependencyProperty MinimizeButtonProperty = DependencyProperty.RegisterAttached("MinimizeButton", typeof(Button), typeof(CustomTitleBar), new(null, MinimizeButtonPropertyChanged));
-        public static readonly DependencyProperty MaximizeButtonProperty = DependencyProperty.RegisterAttached("MaximizeButton", typeof(Button), typeof(CustomTitleBar), new(null, MaximizeOrRestoreButtonPropertyPropertyChanged));
-        public static readonly DependencyProperty RestoreButtonProperty = DependencyProperty.RegisterAttached("RestoreButton", typeof(Button), typeof(CustomTitleBar), new(null, MaximizeOrRestoreButtonPropertyPropertyChanged));
+        public static readonly DependencyProperty MaximizeButtonProperty = DependencyProperty.RegisterAttached("MaximizeButton", typeof(Button), typeof(CustomTitleBar), new(null, MaximizeOrRestoreButtonPropertyChanged));
+        public static readonly DependencyProperty RestoreButtonProperty = DependencyProperty.RegisterAttached("RestoreButton", typeof(Button), typeof(CustomTitleBar), new(null, MaximizeOrRestoreButtonPropertyChanged));
         public static readonly DependencyProperty CloseButtonProperty = DependencyProperty.RegisterAttached("CloseButton", typeof(Button), typeof(CustomTitleBar), new(null, CloseButtonPropertyChanged));
         public static readonly DependencyProperty HideButtonProperty = DependencyProperty.RegisterAttached("HideButton", typeof(Button), typeof(CustomTitleBar), new(null, HideButtonPropertyChanged));
         public static readonly DependencyProperty BarBackgroundProperty = DependencyProperty.RegisterAttached("BarBackground", typeof(Brush), typeof(CustomTitleBar), new(null, BarBackgroundPropertyChanged));
@@ -30,7 +30,7 @@ namespace Calabash.UI.Behaviors
         private System.Windows.Media.Brush BarBackground => GetValue(BarBackgroundProperty) as System.Windows.Media.Brush;
         private Window window;
         private Win32Helper.Win32WndProcHandler procHandler;
-        private IntPtr oldProcess;
+        private IntPtr oldWndProc;
 
         private StackPanel left;
         private Grid titlebar;
@@ -42,7 +42,7 @@ namespace Calabash.UI.Behaviors
         /// Shared by the maximise and restore properties, since both sit in the same slot of the
         /// right-hand panel.
         /// </summary>
-        private static void MaximizeOrRestoreButtonPropertyPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void MaximizeOrRestoreButtonPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var titlebar = d as CustomTitleBar;
             UIElement ov = e.OldValue as UIElement, nv = e.NewValue as UIElement;
@@ -264,9 +264,9 @@ namespace Calabash.UI.Behaviors
 
             // procHandler is held in a field so the delegate behind this native pointer is not
             // collected while the window procedure is installed.
-            IntPtr newProcess = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(procHandler);
-            // Index -4 is GWL_WNDPROC; the previous procedure is kept in oldProcess.
-            oldProcess = Win32Helper.SetWindowLongPtr(handle, -4, newProcess);
+            IntPtr newWndProc = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(procHandler);
+            // Index -4 is GWL_WNDPROC; the previous procedure is kept in oldWndProc.
+            oldWndProc = Win32Helper.SetWindowLongPtr(handle, -4, newWndProc);
         }
 
         /// <summary>
@@ -294,10 +294,10 @@ namespace Calabash.UI.Behaviors
             tagRECT rect = (tagRECT)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrRect, typeof(tagRECT));
             tagRECT insideRect = new tagRECT
             {
-                left = (int)(rect.left + 7),
-                top = (int)(rect.top + 7),
-                right = (int)(rect.right - 7),
-                bottom = (int)(rect.bottom - 7)
+                left = rect.left + 7,
+                top = rect.top + 7,
+                right = rect.right - 7,
+                bottom = rect.bottom - 7
             };
             // The buffer is freed once the rectangle has been copied into the managed struct.
             System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrRect);

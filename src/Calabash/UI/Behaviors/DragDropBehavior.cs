@@ -62,7 +62,6 @@ namespace Calabash.UI.Behaviors
         private static void uiElement_PreviewDrop(object sender, DragEventArgs e)
         {
             var element = sender as FrameworkElement;
-            var evt = e;
 
             if (element != null)
             {

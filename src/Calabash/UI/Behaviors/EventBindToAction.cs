@@ -16,7 +16,7 @@ namespace Calabash.UI.Behaviors
         private FrameworkElement element;
         private Dictionary<string, EventInfo> events;
         private Dictionary<string, MethodInfo> actions;
-        private object DataContent;
+        private object dataContext;
 
         public string ActionName { get; set; }
 
@@ -32,12 +32,12 @@ namespace Calabash.UI.Behaviors
 
         private void PresentationSourceChangedHandler(object sender, SourceChangedEventArgs e)
         {
-            DataContent = element.DataContext;
-            if (DataContent != null)
+            dataContext = element.DataContext;
+            if (dataContext != null)
             {
                 // Overloads are grouped by name and only the first is kept, so the chosen method
                 // must match the event handler's signature.
-                actions = DataContent.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First());
+                actions = dataContext.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First());
                 if (!string.IsNullOrEmpty(ActionName) && !string.IsNullOrEmpty(EventName))
                 {
                     DoBinding();
@@ -61,7 +61,7 @@ namespace Calabash.UI.Behaviors
                     // CreateDelegate throws if the method's signature does not fit the event
                     // handler type; the error is written to the console and the event is left
                     // unbound.
-                    var d = Delegate.CreateDelegate(evt.EventHandlerType, DataContent, action);
+                    var d = Delegate.CreateDelegate(evt.EventHandlerType, dataContext, action);
                     evt.AddEventHandler(element, d);
                 }
                 catch (Exception ex)

@@ -137,10 +137,10 @@ namespace Ecommerce.Live.Assistant.UI
 
         protected override void OnExit(ExitEventArgs e)
         {
-            var v = System.DateTime.Now - startTime;
+            var timeLength = System.DateTime.Now - startTime;
             var data = new Calabash.Common.NetworkDTO.AppUsedData
             {
-                timeLength = v,
+                timeLength = timeLength,
                 endTime = System.DateTime.Now
             };
             reportService.SendAppUsedInfo(data);

@@ -75,7 +75,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
 
         readonly ILoginService loginService;
         readonly IMessageBus messageBus;
-        readonly ICalabashModule calabashModule1;
+        readonly ICalabashModule calabashModule;
         readonly IViewModelFactory viewModelFactory;
         readonly ICalabashServiceProvider _serviceProvider;
         readonly IUpdateService updateService;
@@ -85,7 +85,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
         {
             this.loginService = loginService;
             this.messageBus = messageBus;
-            calabashModule1 = calabashModule;
+            this.calabashModule = calabashModule;
             this.viewModelFactory = viewModelFactory;
             _serviceProvider = serviceProvider;
             _infoConfig = infoConfig;
@@ -195,44 +195,44 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
         /// </summary>
         private void FillTabItems()
         {
-            var p0 = calabashModule1.CreateUIElement("TaobaoStreamCode.xaml");
+            var p0 = calabashModule.CreateUIElement("TaobaoStreamCode.xaml");
             var vm = viewModelFactory.Create("vm.usercontrol.taobaoStreamCode");
             p0.DataContext = vm;
             Content0 = p0;
             TriggerPropertyChanged(nameof(Content0));
 
-            var p1 = calabashModule1.CreateUIElement("DouyinStreamCode.xaml");
+            var p1 = calabashModule.CreateUIElement("DouyinStreamCode.xaml");
             var vm1 = viewModelFactory.Create("vm.usercontrol.douyinStreamCode");
             p1.DataContext = vm1;
             Content1 = p1;
             TriggerPropertyChanged(nameof(Content1));
 
-            var p2 = calabashModule1.CreateUIElement("DownloadVideoPage.xaml");
+            var p2 = calabashModule.CreateUIElement("DownloadVideoPage.xaml");
             var vm2 = viewModelFactory.Create("vm.usercontrol.downloadtaobaoreplay");
             p2.DataContext = vm2;
             Content2 = p2;
             TriggerPropertyChanged(nameof(Content2));
 
-            var p3 = calabashModule1.CreateUIElement("OBSMultipushPage.xaml");
+            var p3 = calabashModule.CreateUIElement("OBSMultipushPage.xaml");
             var vm3 = viewModelFactory.Create("vm.usercontrol.openobs");
             p3.DataContext = vm3;
             Content3 = p3;
             TriggerPropertyChanged(nameof(Content3));
 
-            var p4 = calabashModule1.CreateUIElement("KuaishouStreamCode.xaml");
+            var p4 = calabashModule.CreateUIElement("KuaishouStreamCode.xaml");
             var vm4 = viewModelFactory.Create("vm.usercontrol.kuaishouStreamCode");
             (vm4 as UserControl_KuaishouStreamCode).Url = "http://assistant-help.example/kuaishou/Account";
             p4.DataContext = vm4;
             Content4 = p4;
             TriggerPropertyChanged(nameof(Content4));
 
-            var p5 = calabashModule1.CreateUIElement("TBMultiopenPage.xaml");
+            var p5 = calabashModule.CreateUIElement("TBMultiopenPage.xaml");
             var vm5 = viewModelFactory.Create("vm.usercontrol.opentb");
             p5.DataContext = vm5;
             Content5 = p5;
             TriggerPropertyChanged(nameof(Content5));
 
-            var p6 = calabashModule1.CreateUIElement("TBDanmuManager.xaml");
+            var p6 = calabashModule.CreateUIElement("TBDanmuManager.xaml");
             var vm6 = viewModelFactory.Create("vm.usercontrol.tbdanmumanager");
             p6.DataContext = vm6;
             Content6 = p6;

@@ -282,7 +282,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
                 {
                     if (!File.Exists(LocalDingPath))
                     {
-                        CreateUriFromStream(GetDefaultDingAudioStream());
+                        CreateFileFromStream(GetDefaultDingAudioStream());
                     }
                     // Nothing plays when the chosen path does not exist.
                     if (File.Exists(roomSession.DingVoice))
@@ -326,7 +326,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels.danmu
         /// <summary>
         /// Never overwrites an existing file; a null stream writes nothing.
         /// </summary>
-        private void CreateUriFromStream(Stream stream)
+        private void CreateFileFromStream(Stream stream)
         {
             if (stream == null)
             {
