@@ -139,7 +139,7 @@ namespace Xilium.CefGlue
 
         private static CookieContainer NewStore()
         {
-            return new CookieContainer(3000, 180, 4096);
+            return new CookieContainer(3000, 180, CookieContainer.DefaultCookieLengthLimit);
         }
     }
 

@@ -2,13 +2,13 @@
 // not available here. It declares only the CEF types and members that the program's code calls, and
 // behaves as a plain browser engine so that code runs:
 // - CefRuntime.Load has nothing to load; ExecuteProcess returns -1 in the browser process (no --type=
-//   argument), as CEF does; Initialize keeps the CefApp and its settings.
+//   argument), as CEF does; Initialize keeps the CefApp.
 // - CefBrowserHost.CreateBrowser creates a browser, reports it to the client's life-span handler, and
 //   loads its URL. A load fetches the URL with HttpClient (which honours HttpClient.DefaultProxy), drives
-//   the client's request handler, the resource request handler, its cookie access filter and response
-//   filter (the body in chunks through unmanaged in/out buffers, then a null input),
-//   OnResourceLoadComplete, and the load handler's OnLoadEnd. An HTML page's src="..." resources are
-//   loaded as well, with the page's origin as their initiator. Nothing is drawn.
+//   the client's request handler, the resource request handler, its response filter (the body in
+//   chunks through unmanaged in/out buffers, then a null input), OnResourceLoadComplete, and the load
+//   handler's OnLoadEnd. An HTML page's src="..." resources are loaded as well, with the page's origin
+//   as their initiator. Nothing is drawn.
 // - Set-Cookie lands in the global request context's cookie manager, which sends cookies with later
 //   requests and serves VisitAllCookies and DeleteCookies.
 // - Process messages are delivered in-process at once: to the renderer, the render-process handler of
@@ -78,9 +78,6 @@ namespace Xilium.CefGlue
 
         public string Locale { get; set; }
 
-        /// <summary>
-        /// Sent as the Accept-Language header of every request.
-        /// </summary>
         public string AcceptLanguageList { get; set; }
     }
 
@@ -136,7 +133,7 @@ namespace Xilium.CefGlue
     public abstract class CefBrowserProcessHandler
     {
         /// <summary>
-        /// Called when a browser gets its renderer, which the stand-in runs in-process.
+        /// Not called: the stand-in launches no child process.
         /// </summary>
         protected internal virtual void OnBeforeChildProcessLaunch(CefCommandLine commandLine)
         {

@@ -20,7 +20,7 @@ namespace Ecommerce.Live.Assistant.Tests
     }
 
     /// <summary>
-    /// Job 1's wiring: the start's composition.
+    /// The start's composition: the container that AppBuilder builds.
     /// </summary>
     public class CompositionTests
     {

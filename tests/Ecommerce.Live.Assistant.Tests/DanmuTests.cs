@@ -20,8 +20,9 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 9 through the daemon's stand-in, which the start runs from the tests' folder. The daemon's
-    /// mutex and pipe are machine-wide, and the start tests run it too: one collection for them all.
+    /// The danmu manager through the daemon's stand-in, which the start runs from the tests' folder. The
+    /// daemon's mutex and pipe are machine-wide, and the start tests run it too: one collection for them
+    /// all.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]
     public class DanmuTests

@@ -16,8 +16,8 @@ using Douyin = Ecommerce.Live.Assistant.Business.Common.Messages.DouyinStreamCod
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Jobs 3 and 4: the components watching the streaming tools, with the stand-in tool copied to a
-    /// folder of its own and named in the program folder's storage.
+    /// The Taobao and Douyin stream code tabs: the components watching the streaming tools, with the
+    /// stand-in tool copied to a folder of its own and named in the program folder's storage.
     /// </summary>
     public class LiveToolTests : IDisposable
     {

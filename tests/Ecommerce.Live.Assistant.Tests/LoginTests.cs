@@ -14,7 +14,7 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 2: the main window's browser, wired as MainWindow wires it, reaches the login callback.
+    /// Login: the main window's browser, wired as MainWindow wires it, reaches the login callback.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]
     public class LoginTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 2's second half (membership and authority after login) and job 10 (charge).
+    /// Membership and authority after login, and the charge.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]
     public class MembershipTests

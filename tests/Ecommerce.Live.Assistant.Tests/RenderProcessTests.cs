@@ -10,9 +10,10 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 16: a script sent by the browser process is evaluated by draleno's render-process handler
-    /// and its string result comes back to the client under the message's name. In the collection of
-    /// the tests that set HttpClient.DefaultProxy, which would otherwise take the page request.
+    /// The render process: a script sent by the browser process is evaluated by draleno's
+    /// render-process handler and its string result comes back to the client under the message's name.
+    /// In the collection of the tests that set HttpClient.DefaultProxy, which would otherwise take the
+    /// page request.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]
     public class RenderProcessTests

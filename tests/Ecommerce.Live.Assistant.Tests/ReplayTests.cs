@@ -19,7 +19,7 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 6: a live page on 127.0.0.1 whose live-detail answer names the replay, a short stream
+    /// Replay download: a live page on 127.0.0.1 whose live-detail answer names the replay, a short stream
     /// made with ffmpeg, and the replay service that saves it with ffmpeg.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]

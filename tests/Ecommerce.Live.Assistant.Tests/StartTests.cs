@@ -18,7 +18,7 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 1's parts that run here, job 14's labels from the info config and job 15's web API.
+    /// The start's parts that run here, the main window's labels from the info config, and the web API.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]
     public class StartTests

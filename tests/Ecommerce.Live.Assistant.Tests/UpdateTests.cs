@@ -14,7 +14,7 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Job 11 (update) and job 12 (notice), as the app starts them once its components are ready.
+    /// The update and the notice, as the app starts them once its components are ready.
     /// </summary>
     [Collection("HttpClient.DefaultProxy")]
     public class UpdateTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace Ecommerce.Live.Assistant.Tests
 {
     /// <summary>
-    /// Every screen's start: the program opens its views by file name from the embedded "view"
+    /// The views: the program opens its views by file name from the embedded "view"
     /// resources (ManifestResourceApplicationModule.CreateUIElement), and XamlReader reads them.
     /// </summary>
     public class ViewTests
