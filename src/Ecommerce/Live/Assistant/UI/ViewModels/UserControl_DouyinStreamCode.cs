@@ -125,9 +125,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                 // rather than being cleared.
                 if (_isVipValid)
                 {
-                    // The comparison with true lets IsSuccess be a nullable bool, where null
-                    // counts as failure.
-                    FinalVisible = s.IsSuccess == true ? Visibility.Visible : Visibility.Collapsed;
+                    FinalVisible = s.IsSuccess ? Visibility.Visible : Visibility.Collapsed;
                     LiveCode = s.LiveCode;
                     LiveUrl = s.LiveUrl;
                 }
