@@ -477,9 +477,9 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                     // The broadcaster is expected in the OBS-Studio\bin\64bit folder under the
                     // application base directory; if the executable is missing, the command does
                     // nothing.
-                    var filePath = AppDomain.CurrentDomain.BaseDirectory;
+                    var basePath = AppDomain.CurrentDomain.BaseDirectory;
                     using Process process = new Process();
-                    process.StartInfo.WorkingDirectory = Path.Combine(filePath, "OBS-Studio\\bin\\64bit");
+                    process.StartInfo.WorkingDirectory = Path.Combine(basePath, "OBS-Studio\\bin\\64bit");
                     process.StartInfo.FileName = "obs64.exe";
                     // --portable makes the broadcaster keep its settings beside the executable
                     // instead of in the user profile.
@@ -489,7 +489,7 @@ namespace Ecommerce.Live.Assistant.UI.ViewModels
                     // declines, Start throws Win32Exception, nothing is started and no usage report
                     // is sent.
                     process.StartInfo.Verb = "runas";
-                    if (File.Exists(Path.Combine(filePath, "OBS-Studio\\bin\\64bit", "obs64.exe")))
+                    if (File.Exists(Path.Combine(basePath, "OBS-Studio\\bin\\64bit", "obs64.exe")))
                     {
                         try
                         {
