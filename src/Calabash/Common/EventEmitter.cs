@@ -12,7 +12,7 @@ namespace Calabash.Common
         /// Handler lists are plain List objects, so all changes to them are made under a lock on
         /// the map.
         /// </summary>
-        private readonly ConcurrentDictionary<string, List<HandlerItem>> handerMap = new();
+        private readonly ConcurrentDictionary<string, List<HandlerItem>> handlerMap = new();
 
         internal EventEmitter(ICalabashServiceProvider provider)
         {
@@ -22,7 +22,7 @@ namespace Calabash.Common
         /// Adding an equal delegate again (the same method on the same target) replaces its earlier
         /// entry and order rather than registering it twice.
         /// </summary>
-        void IEventEmitter.AddHandler(string eventName, Action<object[]> handler, int hanlderOrde)
+        void IEventEmitter.AddHandler(string eventName, Action<object[]> handler, int handlerOrder)
         {
             if (string.IsNullOrEmpty(eventName))
             {
@@ -32,14 +32,14 @@ namespace Calabash.Common
             {
                 return;
             }
-            lock (handerMap)
+            lock (handlerMap)
             {
-                var handlers = handerMap.GetOrAdd(eventName, new List<HandlerItem>());
+                var handlers = handlerMap.GetOrAdd(eventName, new List<HandlerItem>());
                 handlers.Where(p => handler.Equals(p.HandlerAction)).ToList().ForEach(p =>
                 {
                     handlers.Remove(p);
                 });
-                handlers.Add(new HandlerItem() { EventName = eventName, HandlerAction = handler, HandlerOrder = hanlderOrde });
+                handlers.Add(new HandlerItem() { EventName = eventName, HandlerAction = handler, HandlerOrder = handlerOrder });
                 // Handlers run in ascending order; List.Sort is not stable, so handlers with equal
                 // order may run in any order.
                 handlers.Sort((x, y) => x.HandlerOrder.CompareTo(y.HandlerOrder));
@@ -55,9 +55,9 @@ namespace Calabash.Common
             // A snapshot copy is taken under the lock, so handlers may add or remove handlers while
             // running; an exception in one handler is swallowed and the rest still run.
             List<HandlerItem> snapshot;
-            lock (handerMap)
+            lock (handlerMap)
             {
-                snapshot = handerMap.GetOrAdd(eventName, new List<HandlerItem>()).ToList();
+                snapshot = handlerMap.GetOrAdd(eventName, new List<HandlerItem>()).ToList();
             }
             snapshot.ForEach(p =>
             {
@@ -81,14 +81,14 @@ namespace Calabash.Common
             {
                 return;
             }
-            lock (handerMap)
+            lock (handlerMap)
             {
-                var handlers = handerMap.GetOrAdd(eventName, new List<HandlerItem>());
+                var handlers = handlerMap.GetOrAdd(eventName, new List<HandlerItem>());
                 handlers.Where(p => handler.Equals(p.HandlerAction)).ToList().ForEach(p =>
                 {
                     handlers.Remove(p);
                 });
-                handerMap.TryUpdate(eventName, handlers, handlers);
+                handlerMap.TryUpdate(eventName, handlers, handlers);
             }
         }
 

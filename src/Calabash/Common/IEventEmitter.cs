@@ -4,7 +4,7 @@ namespace Calabash.Common
 {
     public interface IEventEmitter
     {
-        void AddHandler(string eventName, Action<object[]> handler, int hanlderOrde);
+        void AddHandler(string eventName, Action<object[]> handler, int handlerOrder);
 
         void Emit(string eventName, params object[] args);
 

@@ -34,7 +34,7 @@ namespace Calabash.UI.Behaviors
 
         private StackPanel left;
         private Grid titlebar;
-        private StackPanel rigth;
+        private StackPanel right;
         public bool Resizeable { get; set; }
         private StackPanel controllerPanel;
 
@@ -48,23 +48,23 @@ namespace Calabash.UI.Behaviors
             UIElement ov = e.OldValue as UIElement, nv = e.NewValue as UIElement;
             // The panels exist only after CreateTitleBar has run, so changes made before the
             // window is initialised are picked up there instead of here.
-            if (titlebar.rigth != null)
+            if (titlebar.right != null)
             {
-                titlebar.rigth.Children.Remove(ov);
+                titlebar.right.Children.Remove(ov);
                 if (nv != null)
                 {
                     ((Button)nv).Command = titlebar.SystemCommand;
                     ((Button)nv).CommandParameter = e.Property == MaximizeButtonProperty ? CommandName.Maximize : CommandName.Restore;
-                    var c = titlebar.rigth.Children.Count;
+                    var c = titlebar.right.Children.Count;
                     if (c == 0)
                     {
-                        titlebar.rigth.Children.Add(nv);
+                        titlebar.right.Children.Add(nv);
                         return;
                     }
                     // Just after the minimise button, as CreateTitleBar places it; first when it is
                     // absent (IndexOf gives -1), so Insert stays in range.
-                    var index = titlebar.rigth.Children.IndexOf(titlebar.MinimizeButton) + 1;
-                    titlebar.rigth.Children.Insert(index, nv);
+                    var index = titlebar.right.Children.IndexOf(titlebar.MinimizeButton) + 1;
+                    titlebar.right.Children.Insert(index, nv);
                 }
             }
         }
@@ -73,14 +73,14 @@ namespace Calabash.UI.Behaviors
         {
             var titlebar = d as CustomTitleBar;
             UIElement ov = e.OldValue as UIElement, nv = e.NewValue as UIElement;
-            if (titlebar.rigth != null)
+            if (titlebar.right != null)
             {
-                titlebar.rigth.Children.Remove(ov);
+                titlebar.right.Children.Remove(ov);
                 if (nv != null)
                 {
                     ((Button)nv).Command = titlebar.SystemCommand;
                     ((Button)nv).CommandParameter = CommandName.Close;
-                    titlebar.rigth.Children.Add(nv);
+                    titlebar.right.Children.Add(nv);
                 }
             }
         }
@@ -89,14 +89,14 @@ namespace Calabash.UI.Behaviors
         {
             var titlebar = d as CustomTitleBar;
             UIElement ov = e.OldValue as UIElement, nv = e.NewValue as UIElement;
-            if (titlebar.rigth != null)
+            if (titlebar.right != null)
             {
-                titlebar.rigth.Children.Remove(ov);
+                titlebar.right.Children.Remove(ov);
                 if (nv != null)
                 {
                     ((Button)nv).Command = titlebar.SystemCommand;
                     ((Button)nv).CommandParameter = CommandName.Hide;
-                    titlebar.rigth.Children.Add(nv);
+                    titlebar.right.Children.Add(nv);
                 }
             }
         }
@@ -105,16 +105,16 @@ namespace Calabash.UI.Behaviors
         {
             var titlebar = d as CustomTitleBar;
             UIElement ov = e.OldValue as UIElement, nv = e.NewValue as UIElement;
-            if (titlebar.rigth != null)
+            if (titlebar.right != null)
             {
-                titlebar.rigth.Children.Remove(ov);
+                titlebar.right.Children.Remove(ov);
                 if (nv != null)
                 {
                     // Minimise always goes first in the right-hand panel; the maximise and restore
                     // handler uses its position to place itself.
                     ((Button)nv).Command = titlebar.SystemCommand;
                     ((Button)nv).CommandParameter = CommandName.Minimize;
-                    titlebar.rigth.Children.Insert(0, nv);
+                    titlebar.right.Children.Insert(0, nv);
                 }
             }
         }
@@ -373,18 +373,18 @@ namespace Calabash.UI.Behaviors
             }
             titlebar.Children.Add(controllerPanel);
 
-            rigth = new StackPanel() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+            right = new StackPanel() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
             if (MinimizeButton != null)
             {
                 MinimizeButton.Command = SystemCommand;
                 MinimizeButton.CommandParameter = CommandName.Minimize;
-                rigth.Children.Add(MinimizeButton);
+                right.Children.Add(MinimizeButton);
             }
             if (MaximizeButton != null)
             {
                 MaximizeButton.Command = SystemCommand;
                 MaximizeButton.CommandParameter = CommandName.Maximize;
-                rigth.Children.Add(MaximizeButton);
+                right.Children.Add(MaximizeButton);
                 // Both stay collapsed until OnActivated knows the window state.
                 MaximizeButton.Visibility = Visibility.Collapsed;
             }
@@ -392,23 +392,23 @@ namespace Calabash.UI.Behaviors
             {
                 RestoreButton.Command = SystemCommand;
                 RestoreButton.CommandParameter = CommandName.Restore;
-                rigth.Children.Add(RestoreButton);
+                right.Children.Add(RestoreButton);
                 RestoreButton.Visibility = Visibility.Collapsed;
             }
             if (CloseButton != null)
             {
                 CloseButton.Command = SystemCommand;
                 CloseButton.CommandParameter = CommandName.Close;
-                rigth.Children.Add(CloseButton);
+                right.Children.Add(CloseButton);
             }
             if (HideButton != null)
             {
                 HideButton.Command = SystemCommand;
                 HideButton.CommandParameter = CommandName.Hide;
-                rigth.Children.Add(HideButton);
+                right.Children.Add(HideButton);
             }
-            titlebar.Children.Add(rigth);
-            Grid.SetColumn(rigth, 3);
+            titlebar.Children.Add(right);
+            Grid.SetColumn(right, 3);
         }
     }
 }

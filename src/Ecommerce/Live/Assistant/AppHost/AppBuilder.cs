@@ -13,13 +13,13 @@ namespace Ecommerce.Live.Assistant.AppHost
         /// <summary>
         /// The assemblies are loaded and scanned once; each call builds a new container from them.
         /// </summary>
-        internal static IContainer Build(params string[] dependyAssemblies)
+        internal static IContainer Build(params string[] dependencyAssemblies)
         {
             lock (initializeLock)
             {
                 if (!initialized)
                 {
-                    BuilderHelper.Initialize(dependyAssemblies);
+                    BuilderHelper.Initialize(dependencyAssemblies);
                     initialized = true;
                 }
             }

@@ -21,11 +21,11 @@ namespace Ecommerce.Live.Assistant.AppHost
         }
         static List<Item> types = new List<Item>();
 
-        internal static void Initialize(string[] dependy_assemblies)
+        internal static void Initialize(string[] dependency_assemblies)
         {
-            if (dependy_assemblies != null)
+            if (dependency_assemblies != null)
             {
-                foreach (var ass in dependy_assemblies)
+                foreach (var ass in dependency_assemblies)
                 {
                     Assembly.Load(ass);
                 }

@@ -48,7 +48,7 @@ namespace Ecommerce.Live.Assistant.Business
                 OnMessage -= value;
             }
         }
-        private int compltedTasks;
+        private int completedTasks;
         CancellationTokenSource cancellationTokenSource;
 
         /// <summary>
@@ -57,19 +57,19 @@ namespace Ecommerce.Live.Assistant.Business
         private bool componentStartupError;
 
 
-        private void ReportStarupMessage(IComponent componet, string message)
+        private void ReportStartupMessage(IComponent component, string message)
         {
             if (OnMessage != null)
                 OnMessage(message);
         }
 
-        void OnComponentStartupError(IComponent componet, Exception error)
+        void OnComponentStartupError(IComponent component, Exception error)
         {
             componentStartupError = true;
             // Cancelling only affects tasks not yet running; components already started keep
             // running.
             cancellationTokenSource.Cancel();
-            this.messageBus.Publish(new ComponetInitializeError(componet.Name, error));
+            this.messageBus.Publish(new ComponetInitializeError(component.Name, error));
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Ecommerce.Live.Assistant.Business
             var cancellationToken = cancellationTokenSource.Token;
             var tasks = serviceProvider.GetServices<IComponent>().OrderBy(p => p.StartupOrder).Select(p => new Task(() =>
           {
-              p.OnStartupMessage += ReportStarupMessage;
+              p.OnStartupMessage += ReportStartupMessage;
               p.OnStartupError += OnComponentStartupError;
               try
               {
@@ -103,9 +103,9 @@ namespace Ecommerce.Live.Assistant.Business
                 // The continuation counts a task as done whether it succeeded or faulted.
                 p.ContinueWith(t =>
                 {
-                    Interlocked.Increment(ref compltedTasks);
+                    Interlocked.Increment(ref completedTasks);
                     if (OnProgress != null)
-                        OnProgress(total, compltedTasks);
+                        OnProgress(total, completedTasks);
                 });
                 p.Start();
             });

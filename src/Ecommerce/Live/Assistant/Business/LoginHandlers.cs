@@ -205,7 +205,7 @@ namespace Ecommerce.Live.Assistant.Business
     /// </summary>
     class CookieVisitor : CefCookieVisitor, IDisposable
     {
-        private bool destory;
+        private bool destroyed;
         private System.Threading.ManualResetEvent completed;
         public event Action<List<System.Net.Cookie>> OnComplete;
         internal CookieVisitor(string[] removes = null)
@@ -234,7 +234,7 @@ namespace Ecommerce.Live.Assistant.Business
         {
             delete = false;
             // After Dispose, returning false stops the visit.
-            if (destory) return false;
+            if (destroyed) return false;
 
             delete = removes.Contains(cookie.Name);
             if (!delete)
@@ -263,9 +263,9 @@ namespace Ecommerce.Live.Assistant.Business
 
         void IDisposable.Dispose()
         {
-            if (!destory)
+            if (!destroyed)
             {
-                destory = true;
+                destroyed = true;
             }
         }
     }

@@ -70,9 +70,9 @@ namespace Ecommerce.Live.Assistant.UI
             startTime = System.DateTime.Now;
         }
 
-        void StartDeamon()
+        void StartDaemon()
         {
-            // 启动Deamon
+            // 启动Daemon
             Process.Start(new ProcessStartInfo
             {
                 ArgumentList =
@@ -85,7 +85,7 @@ namespace Ecommerce.Live.Assistant.UI
                 FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "daemon.exe")
             });
 
-            // 等待Deamon启动完成
+            // 等待Daemon启动完成
             AutoResetEvent ready = new AutoResetEvent(false);
             Task.Run(() =>
             {
