@@ -156,10 +156,6 @@ namespace Xilium.CefGlue
             Value = cookie.Value;
             Domain = cookie.Domain;
             Path = cookie.Path;
-            Secure = cookie.Secure;
-            HttpOnly = cookie.HttpOnly;
-            Creation = cookie.TimeStamp;
-            LastAccess = cookie.TimeStamp;
             Expires = cookie.Expires == DateTime.MinValue ? null : cookie.Expires;
         }
 
@@ -170,17 +166,6 @@ namespace Xilium.CefGlue
         public string Domain { get; }
 
         public string Path { get; }
-
-        public bool Secure { get; }
-
-        public bool HttpOnly { get; }
-
-        public DateTime Creation { get; }
-
-        /// <summary>
-        /// The store does not record reads, so this is when the cookie was set.
-        /// </summary>
-        public DateTime? LastAccess { get; }
 
         public DateTime? Expires { get; }
     }
